@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Bellalio.Views;
+
+public partial class SettingsView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML component; this view adds no code-behind logic.
+    /// </summary>
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+}

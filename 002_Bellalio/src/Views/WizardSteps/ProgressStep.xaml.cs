@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Bellalio.Views.WizardSteps;
+
+public partial class ProgressStep : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML layout. This step has no code-behind behavior.
+    /// </summary>
+    public ProgressStep() => InitializeComponent();
+}
