@@ -184,7 +184,7 @@ namespace Bellalio.Models
         /// <summary>
         /// Próxima janela que ainda não começou. Retorna janela + DateTime do seu disparo.
         /// </summary>
-        public (AgendamentoJanela janela, DateTime inicio)? FindProximaJanela(DateTime now)
+        public (AgendamentoJanela Janela, DateTime Quando)? FindProximaJanela(DateTime now)
         {
             // Offsets 0..7 let a window already started today be found next week, e.g. now Monday
             // 10:00 with a Monday 08:00 window → next Monday 08:00.

@@ -13,4 +13,7 @@ public enum AgendamentoStatus
     Pausado,
     /// <summary>Uma das instâncias está com problemas de conexão e aguarda a sua resolução.</summary>
     Indisponivel,
+    NaoConfigurado,
+    Executando,
+    PausadoCota,
 }

@@ -11,5 +11,7 @@ public enum CampaignAttachmentType
     Audio,
     Link,
     Instagram,
-    Facebook
+    Facebook,
+    YouTubeLink,
+    InstagramLink
 }

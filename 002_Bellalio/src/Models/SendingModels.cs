@@ -11,7 +11,11 @@ public enum SendingState
     Sending,
     Paused,
     Finished,
-    Error
+    Error,
+    Starting,
+    Pausing,
+    Canceling,
+    CloseRequested
 }
 
 public enum SendingProfile

@@ -11,5 +11,7 @@ public enum ServerStatus
     Running,
     WaitingForPairing,
     Stopping,
-    Error
+    Error,
+    Online,
+    Crashed
 }

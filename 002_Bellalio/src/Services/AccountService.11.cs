@@ -10,6 +10,13 @@ namespace Bellalio.Services;
 public partial class AccountService : IAccountService, ILicenseCacheInvalidation
 {
     /// <summary>
+    /// The quota is read from plano.limiteEnvio inside the reservation, so the caller's
+    /// instanciaNome and limiteEnvio are not used here.
+    /// </summary>
+    public Task<int?> TryReserveSendSlotAsync(int contaId, int? assinaturaId, int campanhaId, int listaNomeId, string instanciaNome, string destinatarioNome, string destinatarioFone, string? mensagemErro, int limiteEnvio, CancellationToken ct = default)
+        => TryReserveEnvioAsync(contaId, assinaturaId, campanhaId, listaNomeId, destinatarioNome, destinatarioFone, mensagemErro, ct);
+
+    /// <summary>
     /// Reserves one send slot and returns the new envio id, or null when the plan's limit is
     /// reached. Every other refusal throws, so callers can tell "limit reached" apart from a bad or
     /// inactive subscription.

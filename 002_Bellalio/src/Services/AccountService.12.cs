@@ -9,7 +9,7 @@ namespace Bellalio.Services
 {
     public partial class AccountService : IAccountService, ILicenseCacheInvalidation
     {
-        public async Task<bool> ValidateCurrentSubscriptionAsync(CancellationToken ct = default)
+        public async Task<bool> ValidateLicenseAsync(CancellationToken ct = default)
         {
             if (!_currentAccountId.HasValue)
                 return false;

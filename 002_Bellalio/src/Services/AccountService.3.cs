@@ -4,10 +4,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Bellalio.Events;
-using Bellalio.Logging;
 using Bellalio.Models;
-using Bellalio.Session;
 using MySqlConnector;
 using Serilog;
 

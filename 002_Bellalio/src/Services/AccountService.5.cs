@@ -17,7 +17,7 @@ namespace Bellalio.Services
         /// state. With no signed-in account, an existing subscription, or any failure, it returns
         /// false.
         /// </summary>
-        public async Task<bool> ActivateDemoSubscriptionAsync(string? computerName, string computerIdentifier, CancellationToken ct = default)
+        public async Task<bool> ActivateDemoSubscriptionAsync(string computerIdentifier, string? computerName, CancellationToken ct = default)
         {
             if (_currentAccountId == null) return false;
             try

@@ -15,16 +15,16 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
     /// Todo o DDL (INSERT conta + assinaturas + parâmetros + configuração) ocorre em UMA única
     /// transação ACID, para que falhas possam ser revertidas sem deixar registros órfãos.
     /// </summary>
-    public async Task<AccountData?> RegisterAsync(
+    public async Task<AccountData?> CreateAccountAsync(
         string cnpj,
         string razaoSocial,
         string nomeFantasia,
-        int municipioId,
+        int? municipioId,
         string email,
         string fone,
         string hashedPassword,
         string computerIdentifier,
-        string computerName,
+        string? computerName,
         CancellationToken ct = default)
     {
         var connectionString = DbConnectionFactory.RequireConnectionString();

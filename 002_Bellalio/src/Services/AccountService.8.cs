@@ -7,7 +7,7 @@ namespace Bellalio.Services;
 
 public partial class AccountService : IAccountService, ILicenseCacheInvalidation
 {
-    public async Task<SendDashboardData> GetSendDashboardAsync(
+    public async Task<SendDashboardData> GetSendDashboardDataAsync(
         int? campanhaId,
         int? listaNomeId,
         CancellationToken ct = default)

@@ -10,7 +10,7 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
     /// normalization, is what gets stored. Returns false and leaves the current state untouched
     /// when any step fails.
     /// </summary>
-    public async Task<bool> LoadSubscriptionAsync(int assinaturaId, CancellationToken ct)
+    public async Task<bool> SwitchCurrentSubscriptionAsync(int assinaturaId, CancellationToken ct)
     {
         // With no signed-in account, return false before opening a connection.
         if (!_currentAccountId.HasValue) return false;
@@ -94,7 +94,7 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
 
     // ── Bulk operations ──
 
-    public async Task<int> AssociateListaNomeAsync(int contaId, int assinaturaId, int campanhaId, int listaNomeId, CancellationToken ct)
+    public async Task<int> SyncNewContactsToEnvioAsync(int contaId, int assinaturaId, int campanhaId, int listaNomeId, CancellationToken ct)
     {
         var cs = DbConnectionFactory.RequireConnectionString();
         await using var cn = new MySqlConnection(cs);

@@ -356,9 +356,9 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
     /// </summary>
     public async Task<bool> UpdateAccountProfileAsync(
         int contaId,
-        string razaoSocial,
-        string nomeFantasia,
-        int? municipioId,
+        string? razaoSocial = null,
+        string? nomeFantasia = null,
+        int? municipioId = null,
         string? email = null,
         string? fone = null,
         CancellationToken ct = default)
@@ -367,14 +367,10 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
         await using var conn = new MySqlConnection(cs);
         await conn.OpenAsync(ct);
 
-        // Razão social and nome fantasia are always written. A null municipioId, email or fone
-        // leaves that column unchanged, so this method cannot clear them to NULL.
-        var sets = new List<string>
-        {
-            "razaoSocial = @razaoSocial",
-            "nomeFantasia = @nomeFantasia",
-            "update_at = NOW()"
-        };
+        // A null argument leaves that column unchanged, so this method cannot clear them to NULL.
+        var sets = new List<string> { "update_at = NOW()" };
+        if (razaoSocial != null) sets.Add("razaoSocial = @razaoSocial");
+        if (nomeFantasia != null) sets.Add("nomeFantasia = @nomeFantasia");
         if (municipioId.HasValue) sets.Add("municipioId = @municipioId");
         if (email != null) sets.Add("email = @email");
         if (fone != null) sets.Add("fone = @fone");
@@ -385,7 +381,6 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
             SET {string.Join(", ", sets)}
             WHERE id = @contaId AND delete_at IS NULL", conn);
 
-        // A null argument is written as SQL NULL rather than failing.
         cmd.Parameters.AddWithValue("@razaoSocial", (object?)razaoSocial ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@nomeFantasia", (object?)nomeFantasia ?? DBNull.Value);
         if (municipioId.HasValue) cmd.Parameters.AddWithValue("@municipioId", municipioId.Value);

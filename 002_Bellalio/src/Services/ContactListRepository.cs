@@ -1054,7 +1054,7 @@ public class ContactListRepository : IContactListRepository
     /// Default labels are used when the subscription has no parametros row, and for each null
     /// column.
     /// </summary>
-    public async Task<(string p1, string p2, string p3, string p4, string p5)> GetParametersAsync(int assinaturaId, CancellationToken ct = default)
+    public async Task<(string Label1, string Label2, string Label3, string Label4, string Label5)> GetParametersAsync(int assinaturaId, CancellationToken ct = default)
     {
         var connectionString = DbConnectionFactory.RequireConnectionString();
         await using var conn = new MySqlConnection(connectionString);
@@ -1156,7 +1156,7 @@ public class ContactListRepository : IContactListRepository
     /// written so far. The returned counts include rows merged inside a batch as updates, so they
     /// can differ from the number of database rows touched.
     /// </summary>
-    public async Task<(int groupsCreated, int groupsUpdated, int groupsReused, int listsCreated, int listsUpdated, int listsReused, int contactsInserted, int contactsUpdated)> ImportAsync(int assinaturaId, IReadOnlyList<ContactImportRow> rows, IProgress<int>? progress = null, CancellationToken ct = default)
+    public async Task<(int GroupsInserted, int GroupsUpdated, int GroupsReused, int ListsInserted, int ListsUpdated, int ListsReused, int ContactsInserted, int ContactsUpdated)> ImportAsync(int assinaturaId, IReadOnlyList<ContactImportRow> rows, IProgress<int>? progress = null, CancellationToken ct = default)
     {
         using var actionTimer = _actionLog.BeginAction("ImportContacts", nameof(ContactListRepository));
         var connectionString = DbConnectionFactory.RequireConnectionString();

@@ -132,7 +132,7 @@ public class DetectionService : IDetectionService
                 if (!_configRepository.ConfigExists(dir))
                     continue;
 
-                var auth = await _authorizationService.AuthorizeAsync(dir, cancellationToken: cancellationToken);
+                var auth = await _authorizationService.AuthorizeAsync(dir, ct: cancellationToken);
                 if (!auth.IsAuthorized)
                     continue;
 

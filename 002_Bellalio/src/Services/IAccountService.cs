@@ -42,9 +42,9 @@ public interface IAccountService
     /// </summary>
     Task<bool> UpdateAccountProfileAsync(
         int contaId,
-        string razaoSocial,
-        string nomeFantasia,
-        int? municipioId,
+        string? razaoSocial = null,
+        string? nomeFantasia = null,
+        int? municipioId = null,
         string? email = null,
         string? fone = null,
         CancellationToken ct = default);

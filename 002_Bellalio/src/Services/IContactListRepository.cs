@@ -65,7 +65,7 @@ public interface IContactListRepository
     Task<bool> UpdateParametersAsync(int assinaturaId, string parm1, string parm2, string parm3, string parm4, string parm5, CancellationToken ct = default);
 
     // Importacao atomica
-    Task<(int added, int updated, int skippedDuplicate, int skippedMaxLists, int invalidFixed, int extraWhatsappRemoved, int totalContacts, int newListsCreated)> ImportAsync(
+    Task<(int GroupsInserted, int GroupsUpdated, int GroupsReused, int ListsInserted, int ListsUpdated, int ListsReused, int ContactsInserted, int ContactsUpdated)> ImportAsync(
         int assinaturaId,
         IReadOnlyList<ContactImportRow> rows,
         IProgress<int>? progress = null,

@@ -4,6 +4,7 @@ namespace Bellalio.Services;
 /// Interface para carregamento de documentos jurídicos obrigatórios.
 /// Os textos completos do Termo de Uso e Política de Privacidade são lidos
 /// dos arquivos embutidos no aplicativo em tempo de execução.
+/// Fonte central do conteudo textual usado pelas telas de Termos de Uso e Privacidade.
 /// </summary>
 public interface ILegalDocumentService
 {

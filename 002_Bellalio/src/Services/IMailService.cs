@@ -2,11 +2,13 @@ namespace Bellalio.Services;
 
 /// <summary>
 /// Interface para envio de e-mails transacionais.
+/// Abstracao para envio transacional de e-mail (verificacao de cadastro e recuperacao de senha).
 /// </summary>
 public interface IMailService
 {
     /// <summary>
     /// Envia um e-mail para o destinatário informado.
+    /// Envia um e-mail HTML para o destinatario informado.
     /// </summary>
     /// <param name="to">E-mail do destinatário.</param>
     /// <param name="subject">Assunto do e-mail.</param>

@@ -17,7 +17,7 @@ public interface ISendingProcessorService : IAsyncDisposable
     bool IsProcessing { get; }
     bool IsPaused { get; }
     bool HasIncompleteJob { get; }
-    SendingPersistedState? LastPersistedState { get; }
+    SendingProgressState? LastPersistedState { get; }
 
     Task StartSendingAsync(SendingJob job, CancellationToken ct = default);
     /// <summary>

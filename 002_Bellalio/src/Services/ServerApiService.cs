@@ -200,7 +200,7 @@ public class ServerApiService : IServerApiService, IDisposable
 
             // Ordinal comparison is case-sensitive: "abc" does not match "ABC".
             return string.Equals(identity.InstanceId, expectedInstanceId, StringComparison.Ordinal)
-                ? ProbeIdentityResult.Match
+                ? ProbeIdentityResult.Responding
                 : ProbeIdentityResult.UnexpectedIdentity;
         }
         catch (OperationCanceledException)

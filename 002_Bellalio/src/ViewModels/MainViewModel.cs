@@ -1261,10 +1261,10 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
 
             var job = new SendingJob(
                 Id: Guid.NewGuid().ToString("N"),
-                ServerId: targetServer.Id,
+                InstanceId: targetServer.Id,
                 Port: targetServer.Port,
-                MessageText: messageText,
-                Recipients: selectedContacts,
+                MessageBody: messageText,
+                Contacts: selectedContacts,
                 Parameters: parameters,
                 CreatedAt: DateTime.UtcNow,
                 CampaignId: campaignId,
@@ -1786,7 +1786,7 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        if (result == NodePrerequisiteResult.InstallNode)
+        if (result == NodePrerequisiteResult.Install)
         {
             if (!offlineInstallerAvailable)
             {

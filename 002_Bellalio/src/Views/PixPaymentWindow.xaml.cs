@@ -25,7 +25,7 @@ public partial class PixPaymentWindow : Window
     private bool _chargeReady;
     private bool _isCheckingPayment;
 
-    public PixPaymentWindow(IPaymentService paymentService, PlanData plano, int? assinaturaId)
+    public PixPaymentWindow(IPaymentService paymentService, PlanData plano, int? assinaturaId = null)
     {
         InitializeComponent();
         _paymentService = paymentService;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Runtime.InteropServices;
+using Microsoft.VisualStudio.Setup.Configuration;
 
 namespace VisualStudioConfiguration
 {

@@ -1,0 +1,24 @@
+using System.ComponentModel;
+using System.Windows;
+using Bellalio.ViewModels;
+
+namespace Bellalio.Views;
+
+/// <summary>
+/// Troca de senha por código enviado ao e-mail; fecha com DialogResult true quando a troca termina.
+/// </summary>
+public partial class PasswordChangeWindow : Window
+{
+    public PasswordChangeWindow(PasswordChangeViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+        viewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(PasswordChangeViewModel.IsSuccess) && viewModel.IsSuccess)
+                DialogResult = true;
+        };
+    }
+
+    private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
+}
