@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Unicode;
+using Bellalio.Services;
 using Bellalio.update.Models;
 using MySqlConnector;
 using Serilog;

@@ -62,10 +62,10 @@ public sealed class FileUpdateService : IFileUpdateService
         using var archive = ZipFile.OpenRead(zipPath);
         var hasExe = archive.Entries.Any(e =>
             !string.IsNullOrEmpty(e.Name) &&
-            string.Equals(e.Name, AppConstants.ExeName, StringComparison.OrdinalIgnoreCase));
+            string.Equals(e.Name, AppConstants.MainExecutableName, StringComparison.OrdinalIgnoreCase));
 
         if (!hasExe)
-            throw new InvalidOperationException("Pacote zip inválido: '" + AppConstants.ExeName + "' não encontrado no arquivo.");
+            throw new InvalidOperationException("Pacote zip inválido: '" + AppConstants.MainExecutableName + "' não encontrado no arquivo.");
 
         Log.Information("Pacote zip validado: {Path} ({Bytes} bytes, {Entries} entries)",
             zipPath, fileInfo.Length, archive.Entries.Count);
@@ -143,10 +143,10 @@ public sealed class FileUpdateService : IFileUpdateService
             throw new InvalidOperationException("Pacote de atualização vazio.");
 
         var exe = files.FirstOrDefault(f =>
-            string.Equals(f.RelativePath, AppConstants.ExeName, StringComparison.OrdinalIgnoreCase));
+            string.Equals(f.RelativePath, AppConstants.MainExecutableName, StringComparison.OrdinalIgnoreCase));
 
         if (exe is null)
-            throw new InvalidOperationException("Pacote inválido: '" + AppConstants.ExeName + "' não encontrado.");
+            throw new InvalidOperationException("Pacote inválido: '" + AppConstants.MainExecutableName + "' não encontrado.");
 
         var exePath = Path.Combine(tempPath, exe.RelativePath);
         if (!File.Exists(exePath))
@@ -257,7 +257,7 @@ public sealed class FileUpdateService : IFileUpdateService
             var destination = Path.GetFullPath(Path.Combine(installPath, relative));
             var rootFull = Path.GetFullPath(installPath);
             if (!destination.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("Destino inválido fora de " + AppConstants.InstallPath + ": " + relative);
+                throw new InvalidOperationException("Destino inválido fora de " + AppConstants.AppRoot + ": " + relative);
 
             var destinationDir = Path.GetDirectoryName(destination);
             if (!string.IsNullOrWhiteSpace(destinationDir))
@@ -269,7 +269,7 @@ public sealed class FileUpdateService : IFileUpdateService
                 copied++;
             }
             catch (UnauthorizedAccessException) when (
-                string.Equals(Path.GetFileName(destination), AppConstants.UpdateExeName, StringComparison.OrdinalIgnoreCase))
+                string.Equals(Path.GetFileName(destination), AppConstants.UpdaterExecutableName, StringComparison.OrdinalIgnoreCase))
             {
                 var pendingPath = destination + ".new";
                 File.Copy(source, pendingPath, overwrite: true);

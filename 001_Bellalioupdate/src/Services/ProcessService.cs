@@ -62,7 +62,7 @@ public sealed class ProcessService : IProcessService
 
     public void OpenBellalio(string installPath)
     {
-        var exePath = Path.Combine(installPath, AppConstants.ExeName);
+        var exePath = Path.Combine(installPath, AppConstants.MainExecutableName);
         if (!File.Exists(exePath))
             throw new InvalidOperationException("Executável não encontrado para abrir o sistema: " + exePath);
 
@@ -86,14 +86,14 @@ public sealed class ProcessService : IProcessService
         var candidates = new List<string>();
 
         if (!string.IsNullOrWhiteSpace(preferredDirectory))
-            candidates.Add(Path.Combine(preferredDirectory, AppConstants.UpdateExeName));
+            candidates.Add(Path.Combine(preferredDirectory, AppConstants.UpdaterExecutableName));
 
         var currentDir = Path.GetDirectoryName(Environment.ProcessPath);
         if (!string.IsNullOrWhiteSpace(currentDir))
-            candidates.Add(Path.Combine(currentDir, AppConstants.UpdateExeName));
+            candidates.Add(Path.Combine(currentDir, AppConstants.UpdaterExecutableName));
 
-        candidates.Add(Path.Combine(AppConstants.InstallPath, AppConstants.UpdateExeName));
-        candidates.Add(Path.Combine(AppContext.BaseDirectory, AppConstants.UpdateExeName));
+        candidates.Add(Path.Combine(AppConstants.AppRoot, AppConstants.UpdaterExecutableName));
+        candidates.Add(Path.Combine(AppContext.BaseDirectory, AppConstants.UpdaterExecutableName));
 
         foreach (var candidate in candidates.Distinct(StringComparer.OrdinalIgnoreCase))
         {
@@ -102,6 +102,6 @@ public sealed class ProcessService : IProcessService
         }
 
         throw new FileNotFoundException(
-            AppConstants.UpdateExeName + " não encontrado. Verifique a instalação do sistema Bellalio.");
+            AppConstants.UpdaterExecutableName + " não encontrado. Verifique a instalação do sistema Bellalio.");
     }
 }
