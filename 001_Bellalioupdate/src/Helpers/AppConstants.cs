@@ -37,7 +37,7 @@ public static class AppConstants
         if (string.IsNullOrWhiteSpace(relativePath))
             return false;
 
-        var normalized = relativePath.Replace('/', '\\').TrimStart('\\');
+        var normalized = relativePath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
 
         // Exact files match only at the root, so "sub\computer-identity.json" is not protected.
         foreach (var exact in ProtectedExactFiles)
@@ -48,7 +48,7 @@ public static class AppConstants
 
         foreach (var dir in ProtectedDirectories)
         {
-            if (normalized.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase) ||
+            if (normalized.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(normalized, dir, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
@@ -69,7 +69,7 @@ public static class AppConstants
 
         // Only the file name is checked, by the "Bellalio.update" prefix. So "Bellalio.update.dll"
         // or "Bellalio.update.pdb" in any folder also counts.
-        var fileName = Path.GetFileName(relativePath.Replace('/', '\\'));
+        var fileName = Path.GetFileName(relativePath.Replace('/', Path.DirectorySeparatorChar));
         return fileName.StartsWith(
             UpdaterExecutableName.Replace(".exe", string.Empty),
             StringComparison.OrdinalIgnoreCase);

@@ -76,7 +76,7 @@ public sealed class FileUpdateService : IFileUpdateService
         ValidateVersionZip(zipPath);
 
         Directory.CreateDirectory(tempPath);
-        var rootFull = Path.GetFullPath(tempPath);
+        var rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(tempPath)) + Path.DirectorySeparatorChar;
 
         using var archive = ZipFile.OpenRead(zipPath);
         var extracted = 0;
@@ -86,8 +86,8 @@ public sealed class FileUpdateService : IFileUpdateService
             if (string.IsNullOrEmpty(entry.Name))
                 continue;
 
-            var relative = entry.FullName.Replace('/', '\\').TrimStart('\\');
-            if (relative.EndsWith("\\", StringComparison.Ordinal))
+            var relative = entry.FullName.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
+            if (relative.EndsWith(Path.DirectorySeparatorChar))
                 continue;
 
             var destination = Path.GetFullPath(Path.Combine(tempPath, relative));
@@ -118,7 +118,7 @@ public sealed class FileUpdateService : IFileUpdateService
             .Where(f => !string.Equals(Path.GetExtension(f), ".zip", StringComparison.OrdinalIgnoreCase))
             .Select(f =>
             {
-                var rel = Path.GetRelativePath(rootFull, f).Replace('/', '\\');
+                var rel = Path.GetRelativePath(rootFull, f).Replace('/', Path.DirectorySeparatorChar);
                 var info = new FileInfo(f);
                 return new PackageFileInfo
                 {
@@ -182,7 +182,7 @@ public sealed class FileUpdateService : IFileUpdateService
         var skippedBecauseLocked = 0;
         foreach (var file in files)
         {
-            var relative = file.RelativePath.Replace('/', '\\').TrimStart('\\');
+            var relative = file.RelativePath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
             if (string.IsNullOrWhiteSpace(relative) || AppConstants.IsProtectedPath(relative))
             {
                 Log.Information("Ignorando exclusão (protegido): {Path}", relative);
@@ -246,8 +246,8 @@ public sealed class FileUpdateService : IFileUpdateService
 
         foreach (var file in files)
         {
-            var relative = file.RelativePath.Replace('/', '\\').TrimStart('\\');
-            if (string.IsNullOrWhiteSpace(relative))
+            var relative = file.RelativePath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
+            if (string.IsNullOrWhiteSpace(relative) || AppConstants.IsProtectedPath(relative))
                 continue;
 
             var source = Path.Combine(tempPath, relative);
