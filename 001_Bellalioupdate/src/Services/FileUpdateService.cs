@@ -62,10 +62,10 @@ public sealed class FileUpdateService : IFileUpdateService
         using var archive = ZipFile.OpenRead(zipPath);
         var hasExe = archive.Entries.Any(e =>
             !string.IsNullOrEmpty(e.Name) &&
-            string.Equals(e.Name, AppConstants.ExeName, StringComparison.OrdinalIgnoreCase));
+            string.Equals(e.Name, AppConstants.MainExecutableName, StringComparison.OrdinalIgnoreCase));
 
         if (!hasExe)
-            throw new InvalidOperationException("Pacote zip inválido: '" + AppConstants.ExeName + "' não encontrado no arquivo.");
+            throw new InvalidOperationException("Pacote zip inválido: '" + AppConstants.MainExecutableName + "' não encontrado no arquivo.");
 
         Log.Information("Pacote zip validado: {Path} ({Bytes} bytes, {Entries} entries)",
             zipPath, fileInfo.Length, archive.Entries.Count);
@@ -76,7 +76,7 @@ public sealed class FileUpdateService : IFileUpdateService
         ValidateVersionZip(zipPath);
 
         Directory.CreateDirectory(tempPath);
-        var rootFull = Path.GetFullPath(tempPath);
+        var rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(tempPath)) + Path.DirectorySeparatorChar;
 
         using var archive = ZipFile.OpenRead(zipPath);
         var extracted = 0;
@@ -86,8 +86,8 @@ public sealed class FileUpdateService : IFileUpdateService
             if (string.IsNullOrEmpty(entry.Name))
                 continue;
 
-            var relative = entry.FullName.Replace('/', '\\').TrimStart('\\');
-            if (relative.EndsWith("\\", StringComparison.Ordinal))
+            var relative = entry.FullName.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
+            if (relative.EndsWith(Path.DirectorySeparatorChar))
                 continue;
 
             var destination = Path.GetFullPath(Path.Combine(tempPath, relative));
@@ -118,7 +118,7 @@ public sealed class FileUpdateService : IFileUpdateService
             .Where(f => !string.Equals(Path.GetExtension(f), ".zip", StringComparison.OrdinalIgnoreCase))
             .Select(f =>
             {
-                var rel = Path.GetRelativePath(rootFull, f).Replace('/', '\\');
+                var rel = Path.GetRelativePath(rootFull, f).Replace('/', Path.DirectorySeparatorChar);
                 var info = new FileInfo(f);
                 return new PackageFileInfo
                 {
@@ -143,10 +143,10 @@ public sealed class FileUpdateService : IFileUpdateService
             throw new InvalidOperationException("Pacote de atualização vazio.");
 
         var exe = files.FirstOrDefault(f =>
-            string.Equals(f.RelativePath, AppConstants.ExeName, StringComparison.OrdinalIgnoreCase));
+            string.Equals(f.RelativePath, AppConstants.MainExecutableName, StringComparison.OrdinalIgnoreCase));
 
         if (exe is null)
-            throw new InvalidOperationException("Pacote inválido: '" + AppConstants.ExeName + "' não encontrado.");
+            throw new InvalidOperationException("Pacote inválido: '" + AppConstants.MainExecutableName + "' não encontrado.");
 
         var exePath = Path.Combine(tempPath, exe.RelativePath);
         if (!File.Exists(exePath))
@@ -182,7 +182,7 @@ public sealed class FileUpdateService : IFileUpdateService
         var skippedBecauseLocked = 0;
         foreach (var file in files)
         {
-            var relative = file.RelativePath.Replace('/', '\\').TrimStart('\\');
+            var relative = file.RelativePath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
             if (string.IsNullOrWhiteSpace(relative) || AppConstants.IsProtectedPath(relative))
             {
                 Log.Information("Ignorando exclusão (protegido): {Path}", relative);
@@ -246,8 +246,8 @@ public sealed class FileUpdateService : IFileUpdateService
 
         foreach (var file in files)
         {
-            var relative = file.RelativePath.Replace('/', '\\').TrimStart('\\');
-            if (string.IsNullOrWhiteSpace(relative))
+            var relative = file.RelativePath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
+            if (string.IsNullOrWhiteSpace(relative) || AppConstants.IsProtectedPath(relative))
                 continue;
 
             var source = Path.Combine(tempPath, relative);
@@ -257,7 +257,7 @@ public sealed class FileUpdateService : IFileUpdateService
             var destination = Path.GetFullPath(Path.Combine(installPath, relative));
             var rootFull = Path.GetFullPath(installPath);
             if (!destination.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("Destino inválido fora de " + AppConstants.InstallPath + ": " + relative);
+                throw new InvalidOperationException("Destino inválido fora de " + AppConstants.AppRoot + ": " + relative);
 
             var destinationDir = Path.GetDirectoryName(destination);
             if (!string.IsNullOrWhiteSpace(destinationDir))
@@ -269,7 +269,7 @@ public sealed class FileUpdateService : IFileUpdateService
                 copied++;
             }
             catch (UnauthorizedAccessException) when (
-                string.Equals(Path.GetFileName(destination), AppConstants.UpdateExeName, StringComparison.OrdinalIgnoreCase))
+                string.Equals(Path.GetFileName(destination), AppConstants.UpdaterExecutableName, StringComparison.OrdinalIgnoreCase))
             {
                 var pendingPath = destination + ".new";
                 File.Copy(source, pendingPath, overwrite: true);
