@@ -17,8 +17,8 @@ internal static class AccessKeyEnvelopeGenerator
         var salt = RandomNumberGenerator.GetBytes(16);
         // A 12-byte nonce and a 16-byte salt are drawn fresh on every call.
         var iv = RandomNumberGenerator.GetBytes(12);
-        var pepper = Encoding.UTF8.GetBytes("PEPPER_PLACEHOLDER");
-        // The iteration count must equal the iter field written below. A 32-byte output selects
+        var pepper = Encoding.UTF8.GetBytes("<KEY_DERIVATION_PASSWORD>");
+        // The iteration count must equal the iterations field written below. A 32-byte output selects
         // AES-256.
         var key = Rfc2898DeriveBytes.Pbkdf2(pepper, salt, 600000, HashAlgorithmName.SHA256, 32);
         var ciphertext = new byte[plain.Length];
@@ -30,17 +30,17 @@ internal static class AccessKeyEnvelopeGenerator
             gcm.Encrypt(iv, plain, ciphertext, tag);
         }
 
-        // The property names become the JSON keys, so renaming any of them changes the envelope
-        // format.
+        // The property names become the JSON keys read by InstanceAccessKeyService, so renaming
+        // any of them changes the envelope format.
         var envelopeObj = new
         {
-            v = 1,
-            kdf = "PBKDF2-SHA256-AES-256-GCM",
-            iter = 600000,
-            salt_b64 = Convert.ToBase64String(salt),
-            iv_b64 = Convert.ToBase64String(iv),
-            ciphertext_b64 = Convert.ToBase64String(ciphertext),
-            tag_b64 = Convert.ToBase64String(tag),
+            version = 1,
+            algorithm = "PBKDF2-SHA256-AES-256-GCM",
+            iterations = 600000,
+            salt = Convert.ToBase64String(salt),
+            nonce = Convert.ToBase64String(iv),
+            ciphertext = Convert.ToBase64String(ciphertext),
+            tag = Convert.ToBase64String(tag),
         };
         return JsonSerializer.Serialize(envelopeObj);
     }

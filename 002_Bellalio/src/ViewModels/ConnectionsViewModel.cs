@@ -2,7 +2,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Bellalio.ViewModels;
 
-// SKELETON (lead's baseline): members callers use; issue 7 fills in the behaviour.
+/// <summary>
+/// Tela "Instâncias" (seção Connections). A lista de instâncias, o carregamento e os comandos
+/// (SelectServer, NavigateToInstall, RetryLoad) ficam no MainViewModel, que a recarrega ao entrar
+/// na seção; a ConnectionsView os lê do DataContext da janela.
+/// </summary>
 public partial class ConnectionsViewModel : ObservableObject
 {
 }
