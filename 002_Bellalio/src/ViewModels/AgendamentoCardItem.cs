@@ -47,7 +47,7 @@ namespace Bellalio.ViewModels
         /// Indisponivel allows neither start, stop nor edit.
         /// </summary>
         public bool CanIniciar => Status == AgendamentoStatus.Parado;
-        public bool CanParar => Status is AgendamentoStatus.Executando or AgendamentoStatus.PausadoCota or AgendamentoStatus.Pausado;
+        public bool CanParar => Status is AgendamentoStatus.Ativo or AgendamentoStatus.Executando or AgendamentoStatus.PausadoCota or AgendamentoStatus.Pausado;
         public bool CanEditar => Status == AgendamentoStatus.Parado;
 
         /// <summary>Lista pode ser auditada inclusive após o término.</summary>

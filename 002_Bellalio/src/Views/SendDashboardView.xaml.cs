@@ -13,11 +13,11 @@ public partial class SendDashboardView : System.Windows.Controls.UserControl
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        // Reloads campaigns every time the view is loaded. Nothing happens if DataContext is some
-        // other type.
+        // Loads the filters and figures the first time the view is loaded; the view's refresh
+        // button reloads the figures. Nothing happens if DataContext is some other type.
         if (DataContext is SendDashboardViewModel vm)
         {
-            await vm.LoadCampanhasCommand.ExecuteAsync(null);
+            await vm.InitializeCommand.ExecuteAsync(null);
         }
     }
 }
