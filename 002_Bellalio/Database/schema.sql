@@ -262,3 +262,40 @@ INSERT IGNORE INTO cora (id, ambiente, clientId, apiReference) VALUES (1, '0', '
 INSERT IGNORE INTO apiWhatsApp (id, url, token) VALUES (1, 'http://127.0.0.1:8792/send', 'bellalio-whatsapp-local-token');
 INSERT IGNORE INTO cloudflare (id, Endpoint, tokenValue, accessKeyId, secretAccessKey) VALUES
     (1, 'http://127.0.0.1:8790', 'bellalio-r2-local-token', '', NULL);
+
+-- ---------------------------------------------------------------------------
+-- Campaigns (issue 8): what CampaignRepository needs on campanha, its attachments, and the
+-- execution history CampaignHistoryRepository keeps. MariaDB's ADD COLUMN IF NOT EXISTS keeps it re-runnable.
+-- ---------------------------------------------------------------------------
+ALTER TABLE campanha
+  ADD COLUMN IF NOT EXISTS descricao VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS mensagem TEXT NULL;
+
+CREATE TABLE IF NOT EXISTS campanhaAnexo (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  campanhaId INT NOT NULL,
+  anexoId CHAR(32) NOT NULL,
+  ordem INT NOT NULL DEFAULT 0,
+  tipo INT NOT NULL,
+  caminhoArquivo VARCHAR(1024) NULL,
+  url VARCHAR(2048) NULL,
+  nomeExibicao VARCHAR(1024) NOT NULL DEFAULT '',
+  tamanhoBytes BIGINT NULL,
+  posicao VARCHAR(45) NULL,
+  referencia VARCHAR(255) NULL,
+  create_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  KEY ix_campanhaAnexo_campanha (campanhaId)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS campanhaHistorico (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  contaId INT NOT NULL,
+  assinaturaId INT NOT NULL,
+  campanhaId VARCHAR(45) NOT NULL,
+  campanhaNome VARCHAR(100) NOT NULL DEFAULT '',
+  executadoEm DATETIME NOT NULL,
+  total INT NOT NULL DEFAULT 0,
+  enviados INT NOT NULL DEFAULT 0,
+  falhas INT NOT NULL DEFAULT 0,
+  KEY ix_campanhaHistorico_conta (contaId, assinaturaId)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

@@ -17,7 +17,7 @@ public class CampaignRepository : ICampaignRepository
         await conn.OpenAsync(ct);
 
         await using (var cmd = new MySqlCommand(@"
-            SELECT id, nomeCampanha, descricao, mensagem, create_at, update_at
+            SELECT id, nomeCampanha, descricao, mensagem, create_at, COALESCE(update_at, create_at) AS alterado
             FROM campanha
             WHERE assinaturaId = @assinaturaId AND delete_at IS NULL
             ORDER BY id", conn))
@@ -33,7 +33,7 @@ public class CampaignRepository : ICampaignRepository
                     Description = reader.IsDBNull(reader.GetOrdinal("descricao")) ? string.Empty : reader.GetString("descricao"),
                     MessageText = reader.IsDBNull(reader.GetOrdinal("mensagem")) ? string.Empty : reader.GetString("mensagem"),
                     CreatedAt = DateTime.SpecifyKind(reader.GetDateTime("create_at"), DateTimeKind.Utc),
-                    LastModifiedAt = DateTime.SpecifyKind(reader.GetDateTime("update_at"), DateTimeKind.Utc),
+                    LastModifiedAt = DateTime.SpecifyKind(reader.GetDateTime("alterado"), DateTimeKind.Utc),
                 });
             }
         }
