@@ -309,3 +309,16 @@ public sealed class CampaignTests : IAsyncLifetime
         return port;
     }
 }
+
+public class EmojiCatalogTests
+{
+    [Fact]
+    public async Task Shipped_catalog_loads_and_searches_without_accents()
+    {
+        var catalog = new EmojiCatalogService();
+        Assert.True((await catalog.GetAllAsync()).Count >= 50);
+        var hearts = await catalog.SearchAsync("Coração");
+        Assert.Contains(hearts, e => e.Emoji == "❤️");
+        Assert.All(hearts, e => Assert.Contains("oração", e.Name));
+    }
+}
