@@ -281,7 +281,8 @@ public partial class ProfileViewModel : ObservableObject
         if (window.ShowDialog() == true)
         {
             Fone = viewModel.NewFone;
-            Ddd = viewModel.SelectedDdd;
+            // SaveAsync writes SelectedDdd + Fone, so both follow the new number.
+            Ddd = SelectedDdd = viewModel.SelectedDdd;
             ShowStatus("Fone alterado com sucesso.", "Success");
             _toastService.Success("Fone alterado.");
         }

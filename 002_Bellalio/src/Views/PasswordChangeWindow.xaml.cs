@@ -21,4 +21,11 @@ public partial class PasswordChangeWindow : Window
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
+
+    // PasswordBox.Password cannot be bound, so each box copies its text into the view model.
+    private void NewPasswordBox_PasswordChanged(object sender, RoutedEventArgs e) =>
+        ((PasswordChangeViewModel)DataContext).NewPassword = NewPasswordBox.Password;
+
+    private void ConfirmPasswordBox_PasswordChanged(object sender, RoutedEventArgs e) =>
+        ((PasswordChangeViewModel)DataContext).ConfirmPassword = ConfirmPasswordBox.Password;
 }

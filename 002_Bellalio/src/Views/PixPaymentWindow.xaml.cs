@@ -31,6 +31,8 @@ public partial class PixPaymentWindow : Window
         _paymentService = paymentService;
         _plano = plano;
         _assinaturaId = assinaturaId;
+        // The header shows the plan's name and value.
+        DataContext = plano;
 
         _pollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _pollTimer.Tick += PollTimer_Tick;
