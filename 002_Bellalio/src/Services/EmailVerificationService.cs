@@ -150,12 +150,11 @@ public class EmailVerificationService : IEmailVerificationService
 
         try
         {
-            var resourceInfo = System.Windows.Application.GetResourceStream(
-                new Uri("pack://application:,,,/Assets/img/LogoBellalioBranco.png"));
-            if (resourceInfo?.Stream is not null)
+            using var logoStream = OpenLogoStream();
+            if (logoStream is not null)
             {
                 using var ms = new MemoryStream();
-                resourceInfo.Stream.CopyTo(ms);
+                logoStream.CopyTo(ms);
                 var base64 = Convert.ToBase64String(ms.ToArray());
                 _logoDataUri = $"data:image/png;base64,{base64}";
                 return _logoDataUri;
@@ -170,6 +169,15 @@ public class EmailVerificationService : IEmailVerificationService
         _logoDataUri = string.Empty;
         return _logoDataUri;
     }
+
+    /// <summary>
+    /// Kept in its own method so that a process without WPF fails here, inside GetLogoDataUri's
+    /// try, and the e-mail goes without the logo.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static Stream? OpenLogoStream() =>
+        System.Windows.Application.GetResourceStream(
+            new Uri("pack://application:,,,/Assets/img/LogoBellalioBranco.png"))?.Stream;
 
     private static string BuildEmailHtml(string plainBody, string formattedCode)
     {

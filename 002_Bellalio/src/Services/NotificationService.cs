@@ -73,21 +73,40 @@ public class NotificationService : INotificationService
     /// </summary>
     private void ApplyNotifications(List<AppNotification> items)
     {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher == null || dispatcher.CheckAccess())
+        void Replace()
         {
             Notifications.Clear();
             foreach (var item in items)
                 Notifications.Add(item);
-            return;
         }
 
-        dispatcher.Invoke(() =>
+        bool invoked;
+        try
         {
-            Notifications.Clear();
-            foreach (var item in items)
-                Notifications.Add(item);
-        });
+            invoked = InvokeOnUiThread(Replace);
+        }
+        catch (FileNotFoundException)
+        {
+            // A process without WPF has no Application either.
+            invoked = false;
+        }
+
+        if (!invoked)
+            Replace();
+    }
+
+    /// <summary>
+    /// False when no Application runs or the caller is already on its thread.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool InvokeOnUiThread(Action action)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher == null || dispatcher.CheckAccess())
+            return false;
+
+        dispatcher.Invoke(action);
+        return true;
     }
 
     private void BuildSubscriptionExpirationNotification(List<AppNotification> items)

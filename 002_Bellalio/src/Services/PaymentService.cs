@@ -197,6 +197,9 @@ public class PaymentService : IPaymentService
                 // rollback releases the account lock.
                 if (!await reader.ReadAsync(ct))
                 {
+                    // The reader is closed first: the rollback cannot run on the connection while
+                    // it is open.
+                    await reader.DisposeAsync();
                     transacaoConcluida = true;
                     await tx.RollbackAsync(ct);
                     return false;
