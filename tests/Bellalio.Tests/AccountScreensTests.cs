@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -175,7 +173,7 @@ public sealed class AccountScreensTests : IDisposable
     /// <summary>The mail API that EmailVerificationService falls back to; SMTP to 127.0.0.1 is refused.</summary>
     private string StartMail()
     {
-        var port = FreePort();
+        var port = TestStubs.FreePort();
         var key = Guid.NewGuid().ToString("N");
         AppConfig.Email = new EmailEndpoint
         {
@@ -216,40 +214,12 @@ public sealed class AccountScreensTests : IDisposable
         File.WriteAllText(Path.Combine(folder, "certificate.pem"), cert.ExportCertificatePem());
         File.WriteAllText(Path.Combine(folder, "private-key.key"), key.ExportPkcs8PrivateKeyPem());
 
-        var port = FreePort();
-        var token = Guid.NewGuid().ToString("N");
-        TestDatabase.Scalar(
-            """
-            INSERT INTO cloudflare (id, Endpoint, tokenValue, accessKeyId, secretAccessKey) VALUES (1, @endpoint, @token, '', NULL)
-            ON DUPLICATE KEY UPDATE Endpoint = @endpoint, tokenValue = @token, accessKeyId = '', secretAccessKey = NULL
-            """, ("@endpoint", $"http://127.0.0.1:{port}"), ("@token", token));
-        Start("r2-storage.js", Path.Combine(_dir, "r2"), port.ToString(), token);
+        _stubs.Add(TestStubs.StartR2(Path.Combine(_dir, "r2")));
     }
 
-    private void Start(string script, params string[] args)
-    {
-        var info = new ProcessStartInfo("node") { RedirectStandardOutput = true };
-        info.ArgumentList.Add(Path.Combine(RepoRoot(), "stubs", script));
-        foreach (var a in args) info.ArgumentList.Add(a);
-        var process = Process.Start(info)!;
-        _stubs.Add(process);
-        Assert.Contains("listening", process.StandardOutput.ReadLine() ?? "");
-    }
+    private void Start(string script, params string[] args) => _stubs.Add(TestStubs.Start(script, args));
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Bellalio.sln")))
-            dir = dir.Parent ?? throw new InvalidOperationException("Bellalio.sln not found above " + AppContext.BaseDirectory);
-        return dir.FullName;
-    }
 
     public void Dispose()
     {

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Bellalio.Models;
 using Bellalio.Services;
@@ -16,7 +14,7 @@ public sealed class CampaignTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("bellalio-inst-").FullName;
     private readonly string _token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-    private readonly int _port = FreePort();
+    private readonly int _port = TestStubs.FreePort();
     private Process? _server;
     private TestAccount _account = null!;
 
@@ -300,14 +298,6 @@ public sealed class CampaignTests : IAsyncLifetime
         }
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }
 
 public class EmojiCatalogTests

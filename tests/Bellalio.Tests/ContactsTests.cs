@@ -22,21 +22,13 @@ public sealed class ContactsTests : IDisposable
         TestDatabase.Use();
         var service = new AccountService();
         var fone = "11" + Random.Shared.NextInt64(900000000, 999999999);
-        var account = await service.CreateAccountAsync(NewCnpj(), "EMPRESA TESTE LTDA", "EMPRESA TESTE", null,
+        var account = await service.CreateAccountAsync(TestAccounts.NewCnpj(), "EMPRESA TESTE LTDA", "EMPRESA TESTE", null,
             $"c{Guid.NewGuid():N}@teste.local", fone, PasswordHelper.HashPassword("Senha@Teste1"), Guid.NewGuid().ToString(), "TESTE-PC")
             ?? throw new InvalidOperationException("CreateAccountAsync returned null");
         await service.SetCurrentAccountAsync(account);
         return service;
     }
 
-    private static string NewCnpj()
-    {
-        var root = Random.Shared.NextInt64(100000000000, 999999999999).ToString();
-        for (var check = 0; check < 100; check++)
-            if (CnpjValidator.IsValid(root + check.ToString("D2")))
-                return root + check.ToString("D2");
-        throw new InvalidOperationException("no check digits found");
-    }
 
     [Fact]
     public async Task GroupListAndContacts_AreCreatedEditedAndDeleted()

@@ -2,9 +2,6 @@ extern alias updater;
 
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
-using MySqlConnector;
 using updater::Bellalio.update.Models;
 using updater::Bellalio.update.Services;
 using Xunit;
@@ -29,32 +26,8 @@ public sealed class UpdaterTests : IDisposable
     {
         _storage = Directory.CreateDirectory(Path.Combine(_root, "r2")).FullName;
         _install = Directory.CreateDirectory(Path.Combine(_root, "Bellalio")).FullName;
-        var port = FreePort();
-        var token = Guid.NewGuid().ToString("N");
-
         UpdaterConfig.Environment = UpdaterEnvironment.Development;
-        var db = UpdaterConfig.Development;
-        using var conn = new MySqlConnection(new MySqlConnectionStringBuilder
-        {
-            Server = db.Host, Port = db.Port, UserID = db.User, Password = db.Password, Database = db.Database
-        }.ConnectionString);
-        conn.Open();
-        using var cmd = new MySqlCommand(
-            """
-            INSERT INTO cloudflare (id, Endpoint, tokenValue, accessKeyId, secretAccessKey)
-            VALUES (1, @endpoint, @token, '', NULL)
-            ON DUPLICATE KEY UPDATE Endpoint = @endpoint, tokenValue = @token, accessKeyId = '', secretAccessKey = NULL
-            """, conn);
-        cmd.Parameters.AddWithValue("@endpoint", $"http://127.0.0.1:{port}");
-        cmd.Parameters.AddWithValue("@token", token);
-        cmd.ExecuteNonQuery();
-
-        _r2 = Process.Start(new ProcessStartInfo("node")
-        {
-            ArgumentList = { Path.Combine(RepoRoot(), "stubs", "r2-storage.js"), _storage, port.ToString(), token },
-            RedirectStandardOutput = true
-        })!;
-        _r2.StandardOutput.ReadLine(); // "listening" once bound
+        _r2 = TestStubs.StartR2(_storage);
 
         Write("Bellalio.exe", "old exe");
         Write("lib/a.dll", "old lib");
@@ -156,20 +129,7 @@ public sealed class UpdaterTests : IDisposable
 
     private string Read(string relative) => File.ReadAllText(Path.Combine(_install, relative));
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Bellalio.sln")))
-            dir = dir.Parent ?? throw new InvalidOperationException("Bellalio.sln not found above " + AppContext.BaseDirectory);
-        return dir.FullName;
-    }
 
     public void Dispose()
     {
