@@ -17,7 +17,7 @@ public sealed class SendingProcessorService : ISendingProcessorService
 
     private readonly IServerApiService _api;
     private readonly IAccountService _accountService;
-    private readonly ICampaignHistoryRepository? _history;
+    private readonly ICampaignHistoryRepository _history;
     private readonly IDetectionService? _detection;
     private readonly string _stateFilePath;
     private readonly object _gate = new();
@@ -37,7 +37,7 @@ public sealed class SendingProcessorService : ISendingProcessorService
     public SendingProcessorService(
         IServerApiService serverApiService,
         IAccountService accountService,
-        ICampaignHistoryRepository? historyRepository = null,
+        ICampaignHistoryRepository historyRepository,
         IDetectionService? detectionService = null,
         string? stateFilePath = null)
     {
@@ -63,7 +63,7 @@ public sealed class SendingProcessorService : ISendingProcessorService
     public Task StartSendingAsync(SendingJob job, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(job);
-        if (IsProcessing || _paused)
+        if (IsProcessing)
             throw new InvalidOperationException("Já existe um envio em andamento.");
         if (job.Contacts is null || job.Contacts.Count == 0)
             throw new InvalidOperationException("O envio não tem destinatários.");
@@ -293,7 +293,6 @@ public sealed class SendingProcessorService : ISendingProcessorService
                 {
                     case SendResultStatus.Sent:
                         await CloseReservationAsync(envioId.Value, "ENVIADA", 2, null);
-                        await UpdateQueueRowAsync(job, contact, 2, contaId, assinaturaId);
                         state.Sent++;
                         Complete(state, i, key, contact, "Enviado", null);
                         break;
@@ -308,7 +307,6 @@ public sealed class SendingProcessorService : ISendingProcessorService
                             ? "Instância recusou o token de autenticação."
                             : "Falha ao enviar mensagem.";
                         await CloseReservationAsync(envioId.Value, "FALHA", 3, error);
-                        await UpdateQueueRowAsync(job, contact, 3, contaId, assinaturaId);
                         state.Failed++;
                         Complete(state, i, key, contact, "Falha", error);
                         if (result == SendResultStatus.Unauthorized)
@@ -357,7 +355,7 @@ public sealed class SendingProcessorService : ISendingProcessorService
 
             await FinishAsync(cancelled: false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested)
         {
             await FinishAsync(cancelled: true);
         }
@@ -402,7 +400,7 @@ public sealed class SendingProcessorService : ISendingProcessorService
         DeletePersisted();
         Report(cancelled ? SendingState.Disabled : SendingState.Finished);
 
-        if (_history is not null && job.CampaignId is not null && state.ContaId is int contaId && state.AssinaturaId is int assinaturaId)
+        if (job.CampaignId is not null && state.ContaId is int contaId && state.AssinaturaId is int assinaturaId)
         {
             try
             {
@@ -469,13 +467,6 @@ public sealed class SendingProcessorService : ISendingProcessorService
     {
         if (assinaturaId is null) return;
         await _accountService.UpdateEnvioStatusAsync(contaId, assinaturaId.Value, envioId, envioStatus);
-    }
-
-    /// <summary>Atualiza a linha da fila (envio) que o job trouxe para o telefone do contato.</summary>
-    private async Task UpdateQueueRowAsync(SendingJob job, Contact contact, int envioStatus, int contaId, int? assinaturaId)
-    {
-        if (job.ContactEnvioIds is null || !job.ContactEnvioIds.TryGetValue(contact.Phone, out var queueId)) return;
-        await UpdateEnvioStatusAsync(queueId, envioStatus, contaId, assinaturaId);
     }
 
     private async Task<string?> ResolveAuthTokenAsync(SendingJob job, CancellationToken ct)
@@ -583,7 +574,7 @@ public sealed class SendingProcessorService : ISendingProcessorService
     private static string ContactKey(Contact c) =>
         string.IsNullOrWhiteSpace(c.Id) ? Digits(c.Ddd) + Digits(c.Phone) : c.Id;
 
-    private static string Digits(string? value) => new((value ?? string.Empty).Where(char.IsDigit).ToArray());
+    private static string Digits(string? value) => ContactFieldValidator.NormalizePhone(value ?? string.Empty);
 
     /// <summary>Mesmo formato do agendamento: 55 + DDD + telefone, só dígitos.</summary>
     private static string Destination(Contact c) => "55" + Digits(c.Ddd) + Digits(c.Phone) + "@s.whatsapp.net";
