@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Bellalio.Helpers;
 using Bellalio.Models;
 using Bellalio.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -22,7 +23,6 @@ public partial class CampaignPreviewViewModel : ObservableObject
     [ObservableProperty] private string? _selectedDdd;
     [ObservableProperty] private ServerInstanceViewModel? _selectedServer;
     [ObservableProperty] private string _destinationPhone = string.Empty;
-    [ObservableProperty] private bool _isSending;
     [ObservableProperty] private string _statusMessage = string.Empty;
 
     public CampaignPreviewViewModel(
@@ -71,7 +71,7 @@ public partial class CampaignPreviewViewModel : ObservableObject
     [RelayCommand]
     private async Task SendTestAsync()
     {
-        var digits = new string(DestinationPhone.Where(char.IsDigit).ToArray());
+        var digits = ContactFieldValidator.NormalizePhone(DestinationPhone);
         if (SelectedServer is null)
         {
             _toastService.Warning("Selecione uma instância.");
@@ -84,12 +84,11 @@ public partial class CampaignPreviewViewModel : ObservableObject
         }
 
         using var timer = _actionLog.BeginAction("SendCampaignTest", nameof(CampaignPreviewViewModel), SelectedServer.Id);
-        IsSending = true;
         StatusMessage = "Enviando teste...";
         try
         {
             var destination = "55" + SelectedDdd + digits + "@s.whatsapp.net";
-            var token = SelectedServer.Config?.AuthToken ?? SelectedServer.DisplayAuthToken;
+            var token = SelectedServer.Config?.AuthToken;
             var result = await _serverApiService.SendMessageAsync(
                 SelectedServer.Port, destination, PreviewText.Replace("\r\n", "\n"), Attachments, token);
 
@@ -114,10 +113,6 @@ public partial class CampaignPreviewViewModel : ObservableObject
             Log.Error(ex, "SCR7B: erro ao enviar teste da campanha");
             StatusMessage = "Erro ao enviar a mensagem de teste.";
             _toastService.Error(StatusMessage);
-        }
-        finally
-        {
-            IsSending = false;
         }
     }
 

@@ -159,7 +159,6 @@ public partial class SendSettingsViewModel : ObservableObject, IDisposable
         {
             await _scheduler.PararAsync(card.Agendamento);
             card.Refresh(card.Agendamento);
-            card.MarcarParado();
             _toastService.Show("Agendamento parado.", ToastType.Info);
         }
         catch (Exception ex)
