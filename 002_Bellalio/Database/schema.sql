@@ -151,11 +151,13 @@ CREATE TABLE IF NOT EXISTS lista (
     KEY ix_lista_fone (fone)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
--- Campaigns (issue 8 adds what CampaignRepository needs).
+-- Campaigns; their attachments and history are in the "Campaigns" section at the end.
 CREATE TABLE IF NOT EXISTS campanha (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
     assinaturaId INT NOT NULL,
     nomeCampanha VARCHAR(150) NOT NULL,
+    descricao VARCHAR(500) NULL,
+    mensagem TEXT NULL,
     create_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     update_at DATETIME NULL,
     delete_at DATETIME NULL,
@@ -264,13 +266,9 @@ INSERT IGNORE INTO cloudflare (id, Endpoint, tokenValue, accessKeyId, secretAcce
     (1, 'http://127.0.0.1:8790', 'bellalio-r2-local-token', '', NULL);
 
 -- ---------------------------------------------------------------------------
--- Campaigns (issue 8): what CampaignRepository needs on campanha, its attachments, and the
--- execution history CampaignHistoryRepository keeps. MariaDB's ADD COLUMN IF NOT EXISTS keeps it re-runnable.
+-- Campaigns (issue 8): the attachments CampaignRepository keeps and the execution history
+-- CampaignHistoryRepository keeps.
 -- ---------------------------------------------------------------------------
-ALTER TABLE campanha
-  ADD COLUMN IF NOT EXISTS descricao VARCHAR(500) NULL,
-  ADD COLUMN IF NOT EXISTS mensagem TEXT NULL;
-
 CREATE TABLE IF NOT EXISTS campanhaAnexo (
   id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   campanhaId INT NOT NULL,
