@@ -209,12 +209,9 @@ public sealed class CampaignTests : IAsyncLifetime
     private SendingProcessorService NewProcessor() =>
         new(new ServerApiService(), _account.Service, new CampaignHistoryRepository(), null, StatePath);
 
-    private static TaskCompletionSource<SendingCompletedEventArgs> CompletionSource() =>
-        new(TaskCreationOptions.RunContinuationsAsynchronously);
-
     private static Task<SendingCompletedEventArgs> Completion(ISendingProcessorService processor)
     {
-        var tcs = CompletionSource();
+        var tcs = new TaskCompletionSource<SendingCompletedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         processor.SendingCompleted += (_, e) => tcs.TrySetResult(e);
         processor.SendingError += (_, e) => tcs.TrySetException(new Exception(e.ErrorMessage));
         return tcs.Task;
@@ -266,10 +263,7 @@ public sealed class CampaignTests : IAsyncLifetime
     /// <summary>Runs stubs/whatsapp-server from a folder holding its config and identity, and opens its session.</summary>
     private async Task StartInstanceAsync()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Bellalio.sln")))
-            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("Bellalio.sln not found");
-        File.Copy(Path.Combine(root, "stubs", "whatsapp-server", "index.js"), Path.Combine(_folder, "index.js"));
+        File.Copy(Path.Combine(TestStubs.RepoRoot(), "stubs", "whatsapp-server", "index.js"), Path.Combine(_folder, "index.js"));
         File.WriteAllText(Path.Combine(_folder, "config.json"), JsonSerializer.Serialize(new
         {
             name = "Teste", port = _port, bindAddress = "127.0.0.1", authToken = _token, enableWebSocket = false
