@@ -3,7 +3,4 @@ namespace Bellalio.Models;
 /// <summary>
 /// Resultado de um comando executado por IProcessRunner.RunWithResultAsync.
 /// </summary>
-public record CommandResult(int ExitCode, string StandardOutput, string StandardError, bool TimedOut = false)
-{
-    public bool Success => ExitCode == 0 && !TimedOut;
-}
+public record CommandResult(int ExitCode, string StandardOutput, string StandardError, bool TimedOut = false);

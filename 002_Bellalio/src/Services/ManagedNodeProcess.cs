@@ -8,18 +8,15 @@ namespace Bellalio.Services;
 /// </summary>
 public sealed class ManagedNodeProcess : IAsyncDisposable
 {
-    public ManagedNodeProcess(Process process, string folderPath)
+    public ManagedNodeProcess(Process process)
     {
         Process = process;
         ProcessId = process.Id;
-        FolderPath = folderPath;
     }
 
     public Process Process { get; }
 
     public int ProcessId { get; }
-
-    public string FolderPath { get; }
 
     public async ValueTask DisposeAsync()
     {
