@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Security.Cryptography;
-using Bellalio.Helpers;
 using Bellalio.Models;
 using Bellalio.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -94,7 +93,6 @@ public partial class InstallWizardViewModel : ObservableObject
     [ObservableProperty] private int _maxRetries = 3;
     [ObservableProperty] private int _retryDelayMs = 1000;
     [ObservableProperty] private bool _autoStart;
-    [ObservableProperty] private string? _optionalError;
 
     // Conexão
     [ObservableProperty]
@@ -110,7 +108,6 @@ public partial class InstallWizardViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(NextButtonText))]
     private string? _installError;
-    [ObservableProperty] private ServerInstance? _installedInstance;
 
     public ObservableCollection<string> ProgressLog { get; } = new();
 
@@ -220,8 +217,6 @@ public partial class InstallWizardViewModel : ObservableObject
         switch (CurrentStep)
         {
             case InstallWizardStep.Identification when !ValidateName():
-            case InstallWizardStep.Required when !ValidateRequired():
-            case InstallWizardStep.Optional when !ValidateOptional():
                 return;
             case InstallWizardStep.Connection:
             case InstallWizardStep.Progress when InstallError != null:
@@ -256,39 +251,15 @@ public partial class InstallWizardViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Only the folder clash is checked here; the other rules (name, port, token, retries) are
+    /// InstallationValidator.ValidateForInstall's, run by InstallAsync, whose message the progress
+    /// step shows.
+    /// </summary>
     private bool ValidateName()
     {
-        var name = ServerName.Trim();
-        NameError = name.Length switch
-        {
-            0 => "O nome é obrigatório.",
-            > 80 => "O nome deve ter no máximo 80 caracteres.",
-            _ when name.Equals("app-logs", StringComparison.OrdinalIgnoreCase) => "O nome informado é reservado pelo sistema.",
-            _ when name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 => "O nome contém caracteres inválidos.",
-            _ when !_installService.IsFolderAvailable(name) => "Já existe uma instância com este nome.",
-            _ => null
-        };
+        NameError = _installService.IsFolderAvailable(ServerName.Trim()) ? null : "Já existe uma instância com este nome.";
         return NameError is null;
-    }
-
-    private bool ValidateRequired()
-    {
-        RequiredError = Port < AppConstants.PortRangeStart || Port > AppConstants.PortRangeEnd
-            ? $"A porta deve estar entre {AppConstants.PortRangeStart} e {AppConstants.PortRangeEnd}."
-            : AuthToken.Length < 32
-                ? "O token de autenticação deve ter pelo menos 32 caracteres."
-                : null;
-        return RequiredError is null;
-    }
-
-    private bool ValidateOptional()
-    {
-        OptionalError = MaxRetries is < 0 or > 50
-            ? "O número máximo de tentativas deve estar entre 0 e 50."
-            : RetryDelayMs is < 0 or > 600_000
-                ? "O intervalo de tentativas deve estar entre 0 e 600000 ms."
-                : null;
-        return OptionalError is null;
     }
 
     private ServerConfig BuildConfig() => new()
@@ -318,11 +289,11 @@ public partial class InstallWizardViewModel : ObservableObject
 
         try
         {
-            InstalledInstance = await _installService.InstallAsync(BuildConfig(), progress, _installCts.Token);
+            var instance = await _installService.InstallAsync(BuildConfig(), progress, _installCts.Token);
             timer.Complete();
             IsInstalling = false;
             CurrentStep = InstallWizardStep.Completion;
-            _toastService.Success($"Instância {InstalledInstance.Name} criada.");
+            _toastService.Success($"Instância {instance.Name} criada.");
         }
         catch (OperationCanceledException)
         {
