@@ -197,9 +197,6 @@ public partial class InstallWizardViewModel : ObservableObject
     [RelayCommand]
     private Task RecheckAsync() => RunVerificationAsync();
 
-    [RelayCommand]
-    private void RegenerateToken() => AuthToken = GenerateToken();
-
     private static string GenerateToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 
     private bool CanGoNext() => !IsInstalling && CurrentStep switch
