@@ -97,12 +97,8 @@ const server = http.createServer((req, res) => {
         id: 'inv_' + crypto.randomBytes(12).toString('hex'),
         code: body.code,
         status: 'OPEN',
-        created_at: new Date().toISOString(),
         total_amount: services.reduce((sum, s) => sum + s.amount, 0),
-        customer: body.customer,
-        services,
         payment_terms: { due_date: body.payment_terms.due_date },
-        payment_forms: ['PIX'],
       };
       invoice.pix = { emv: pixEmv(invoice) };
       invoices.set(invoice.id, invoice);
@@ -122,7 +118,6 @@ const server = http.createServer((req, res) => {
     const invoice = invoices.get(parts[2]);
     if (!invoice) return reply(res, 404, { code: 'INV-404', message: 'Cobrança não encontrada' });
     invoice.status = 'PAID';
-    invoice.paid_at = new Date().toISOString();
     return reply(res, 200, invoice);
   }
 

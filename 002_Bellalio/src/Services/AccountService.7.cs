@@ -8,14 +8,14 @@ namespace Bellalio.Services;
 
 public partial class AccountService : IAccountService, ILicenseCacheInvalidation
 {
+    public Task<bool> CreatePendingPaidSubscriptionAsync(string computerIdentifier, string? computerName, int planoId, string? nome = null, CancellationToken ct = default)
+        => SetCurrentAssinaturaForCobrancaAsync(planoId, computerIdentifier, computerName, nome, ct);
+
     /// <summary>
     /// Returns false instead of throwing on every failure, including cancellation, since the outer
     /// catch takes all exceptions. Also false when no account is loaded, normalization fails or the
     /// reload fails.
     /// </summary>
-    public Task<bool> CreatePendingPaidSubscriptionAsync(string computerIdentifier, string? computerName, int planoId, string? nome = null, CancellationToken ct = default)
-        => SetCurrentAssinaturaForCobrancaAsync(planoId, computerIdentifier, computerName, nome, ct);
-
     public async Task<bool> SetCurrentAssinaturaForCobrancaAsync(int planoId, string computerIdentifier, string? computerName, string? nome, CancellationToken ct = default)
     {
         try

@@ -350,8 +350,8 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
     }
 
     /// <summary>
-    /// Atualiza razão social, nome fantasia, município, e opcionalmente email e fone da conta atual.
-    /// Se email ou fone forem informados, atualiza esses campos; do contrário, mantém os valores atuais.
+    /// Atualiza razão social, nome fantasia, município, email e fone da conta atual, cada um opcional.
+    /// Os campos informados são atualizados; os demais mantêm os valores atuais.
     /// CNPJ não é editável.
     /// </summary>
     public async Task<bool> UpdateAccountProfileAsync(

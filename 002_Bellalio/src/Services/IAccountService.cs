@@ -38,7 +38,7 @@ public interface IAccountService
     Task<AccountProfileData?> GetAccountProfileAsync(int contaId, CancellationToken ct = default);
 
     /// <summary>
-    /// Email and fone default to null, while the company fields are always passed.
+    /// Every field defaults to null, and a null field is left unchanged.
     /// </summary>
     Task<bool> UpdateAccountProfileAsync(
         int contaId,
