@@ -1,4 +1,3 @@
-using Bellalio.Helpers;
 using Bellalio.Models;
 using Bellalio.Services;
 using ClosedXML.Excel;
@@ -17,18 +16,7 @@ public sealed class ContactsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private static async Task<AccountService> NewAccountAsync()
-    {
-        TestDatabase.Use();
-        var service = new AccountService();
-        var fone = "11" + Random.Shared.NextInt64(900000000, 999999999);
-        var account = await service.CreateAccountAsync(TestAccounts.NewCnpj(), "EMPRESA TESTE LTDA", "EMPRESA TESTE", null,
-            $"c{Guid.NewGuid():N}@teste.local", fone, PasswordHelper.HashPassword("Senha@Teste1"), Guid.NewGuid().ToString(), "TESTE-PC")
-            ?? throw new InvalidOperationException("CreateAccountAsync returned null");
-        await service.SetCurrentAccountAsync(account);
-        return service;
-    }
-
+    private static async Task<IAccountService> NewAccountAsync() => (await TestAccounts.CreateAsync()).Service;
 
     [Fact]
     public async Task GroupListAndContacts_AreCreatedEditedAndDeleted()
