@@ -1,6 +1,6 @@
 // Stand-in for Cloudflare R2 object storage, the one CloudflareR2Client (the updater) downloads
 // version packages from and CoraService (the program) fetches its Cora certificate from.
-// GET/HEAD /<path> returns the file <folder>/<path>; the updater asks for
+// GET /<path> returns the file <folder>/<path>; the updater asks for
 // /bellalio/versoes/{v}/{v}.zip, CoraService for /cora/certificado/{ambiente}/certificate.pem.
 // Only the bearer-token access is served (the `cloudflare` row with tokenValue set and no
 // secretAccessKey): a request without "Authorization: Bearer <token>" gets 401, a missing file 404.
@@ -21,7 +21,7 @@ if (!token) {
 }
 
 const server = http.createServer((req, res) => {
-  if (req.method !== 'GET' && req.method !== 'HEAD') {
+  if (req.method !== 'GET') {
     res.writeHead(405).end();
     return;
   }
@@ -47,10 +47,6 @@ const server = http.createServer((req, res) => {
       return;
     }
     res.writeHead(200, { 'Content-Type': 'application/octet-stream', 'Content-Length': st.size });
-    if (req.method === 'HEAD') {
-      res.end();
-      return;
-    }
     fs.createReadStream(file).pipe(res);
   });
 });
