@@ -36,7 +36,6 @@ CREATE TABLE IF NOT EXISTS conta (
     fone VARCHAR(20) NOT NULL,
     senha VARCHAR(255) NOT NULL,
     versaoId INT NOT NULL,
-    create_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     update_at DATETIME NULL,
     delete_at DATETIME NULL,
     KEY ix_conta_cnpj (cnpj),
@@ -68,8 +67,6 @@ CREATE TABLE IF NOT EXISTS assinaturas (
     computadorNome VARCHAR(100) NULL,
     nomePersonalizado VARCHAR(100) NULL,
     chaveAcessoInstancia TEXT NULL,
-    create_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-    update_at DATETIME NULL,
     delete_at DATETIME NULL,
     KEY ix_assinaturas_conta (contaId)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
@@ -114,7 +111,6 @@ CREATE TABLE IF NOT EXISTS grupo (
     id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
     assinaturaId INT NOT NULL,
     nomeGrupo VARCHAR(100) NOT NULL,
-    create_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     update_at DATETIME NULL,
     KEY ix_grupo_assinatura (assinaturaId)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
@@ -125,7 +121,6 @@ CREATE TABLE IF NOT EXISTS listaNome (
     assinaturaId INT NOT NULL,
     grupoId INT NOT NULL,
     nome VARCHAR(100) NOT NULL,
-    create_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     update_at DATETIME NULL,
     delete_at DATETIME NULL,
     KEY ix_listaNome_assinatura (assinaturaId)
