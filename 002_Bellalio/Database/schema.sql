@@ -255,7 +255,7 @@ INSERT IGNORE INTO municipios (id, nomeMunicipio, nomeUf) VALUES
     (13, 'MANAUS', 'AM'), (14, 'BELÉM', 'PA'), (15, 'VITÓRIA', 'ES'), (16, 'CAMPO GRANDE', 'MS');
 
 -- Stand-ins: Cora API (stubs, port 8793), WhatsApp code API (port 8792), R2 storage (stubs/r2-storage.js, port 8790).
-INSERT IGNORE INTO cora (id, ambiente, clientId, apiReference) VALUES (1, '0', 'bellalio-homologacao', 'http://127.0.0.1:8793');
+INSERT IGNORE INTO cora (id, ambiente, clientId, apiReference) VALUES (1, '1', 'bellalio-local', 'http://127.0.0.1:8793');
 INSERT IGNORE INTO apiWhatsApp (id, url, token) VALUES (1, 'http://127.0.0.1:8792/send', 'bellalio-whatsapp-local-token');
 INSERT IGNORE INTO cloudflare (id, Endpoint, tokenValue, accessKeyId, secretAccessKey) VALUES
     (1, 'http://127.0.0.1:8790', 'bellalio-r2-local-token', '', NULL);

@@ -206,9 +206,9 @@ public sealed class AccountScreensTests : IDisposable
     /// <summary>The R2 stand-in, with the `cloudflare` row pointed at it and a self-signed Cora client certificate.</summary>
     private void StartR2WithCoraCertificate()
     {
-        var folder = Directory.CreateDirectory(Path.Combine(_dir, "r2", "cora", "certificado", "homologacao")).FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "r2", "cora", "certificado", "producao")).FullName;
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=bellalio-homologacao", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest("CN=bellalio-local", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
         File.WriteAllText(Path.Combine(folder, "certificate.pem"), cert.ExportCertificatePem());
         File.WriteAllText(Path.Combine(folder, "private-key.key"), key.ExportPkcs8PrivateKeyPem());
