@@ -1,6 +1,11 @@
 using Bellalio.Config;
 using Bellalio.Services;
 using MySqlConnector;
+using Xunit;
+
+// The tests share one database and run one at a time: registrations running side by side deadlock
+// on the gap locks of AccountService's INSERT ... WHERE NOT EXISTS into configuracoes.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Bellalio.Tests;
 
