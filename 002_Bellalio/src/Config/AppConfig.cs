@@ -9,10 +9,12 @@ public enum AppEnvironment
 public static class AppConfig
 {
     /// <summary>
-    /// Defaults to Production. Only setting Development switches ActiveDatabase to the Development
-    /// endpoint.
+    /// Defaults to Production, or to Development when the environment variable BELLALIO_ENVIRONMENT
+    /// says so. Only Development switches ActiveDatabase to the Development endpoint.
     /// </summary>
-    public static AppEnvironment Environment { get; set; } = AppEnvironment.Production;
+    public static AppEnvironment Environment { get; set; } =
+        System.Environment.GetEnvironmentVariable("BELLALIO_ENVIRONMENT") == nameof(AppEnvironment.Development)
+            ? AppEnvironment.Development : AppEnvironment.Production;
 
     public static DatabaseEndpoint Development { get; set; } = new()
     {

@@ -9,6 +9,6 @@ public sealed class EmailEndpoint
     /// Port 465 is the SMTP port that uses TLS from the start of the connection.
     /// </summary>
     public int Port { get; set; } = 465;
-    public string ApiUrl { get; set; } = "https://lanveto.example/api/mailsend.php";
+    public string ApiUrl { get; set; } = Environment.GetEnvironmentVariable("BELLALIO_MAIL_API_URL") ?? "https://lanveto.example/api/mailsend.php";
     public string ApiKey { get; set; } = "<MAIL_API_KEY>";
 }
