@@ -62,6 +62,7 @@ public sealed class ContactsTests : IDisposable
         Assert.True(await _repo.DeleteContactAsync(int.Parse(contact.Id), aid));
         Assert.Empty(await _repo.GetContactsAsync(aid));
         Assert.False(await _repo.DeleteContactAsync(int.Parse(contact.Id), aid));
+        Assert.Equal(1, await _repo.CountListsInGroupAsync(groupId, aid)); // its list, now empty, still holds the group
     }
 
     [Fact]

@@ -172,10 +172,6 @@ public class ContactListRepository : IContactListRepository
         return Convert.ToInt32(result) > 0;
     }
 
-    /// <summary>
-    /// Counts distinct lists among live contacts of the group. A list with no live contacts is not
-    /// counted, even if its listaNome row belongs to the group.
-    /// </summary>
     public async Task<int> CountListsInGroupAsync(int groupId, int assinaturaId, CancellationToken ct = default)
     {
         var connectionString = DbConnectionFactory.RequireConnectionString();
@@ -184,9 +180,8 @@ public class ContactListRepository : IContactListRepository
         await conn.OpenAsync(ct);
 
         await using var cmd = new MySqlCommand(@"
-            SELECT COUNT(DISTINCT l.listaNomeId) FROM lista l
-            JOIN grupo g ON g.id = l.grupoId
-            WHERE l.grupoId = @gid AND g.assinaturaId = @aid AND l.delete_at IS NULL", conn);
+            SELECT COUNT(*) FROM listaNome
+            WHERE grupoId = @gid AND assinaturaId = @aid AND delete_at IS NULL", conn);
         cmd.Parameters.AddWithValue("@gid", groupId);
         cmd.Parameters.AddWithValue("@aid", assinaturaId);
 

@@ -1021,6 +1021,8 @@ public partial class RecipientsViewModel(
                 return;
             }
 
+            var listContactIds = (await _contactListRepository.GetContactsAsync(assinaturaId.Value))
+                .Where(c => c.ListaNomeId == listaNomeId).Select(c => c.Id).ToList();
             if (option == ListDeleteOptionResult.DeleteContactsOnly)
             {
                 var deleted = await _contactListRepository.DeleteContactsInListAsync(listaNomeId, assinaturaId.Value);
@@ -1038,6 +1040,9 @@ public partial class RecipientsViewModel(
                     SelectedList = null;
                 _toastService.Success($"Lista \"{currentList.Name}\" excluída.");
             }
+            // The deleted contacts leave the ticked set, as in DeleteContactAsync.
+            _selectedContactIds.ExceptWith(listContactIds);
+            RecalculateSelectedCount();
 
             var finalLists = await _contactListRepository.GetListsAsync(assinaturaId.Value);
             Lists = new ObservableCollection<ContactList>(finalLists);
