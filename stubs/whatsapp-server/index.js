@@ -4,9 +4,12 @@
 // ServerApiService and InstallService call:
 //   GET  /health             {status, uptime, connection}
 //   GET  /identity           {instanceId, name, connection, uptime} from instance-identity.json
-//   GET  /status   (Bearer)  {status, qr}
-//   POST /start    (Bearer)  opens the session (no phone to pair with here, so it opens at once)
+//   GET  /status   (Bearer)  {status, qr}: qr is the pairing text while the session waits for a scan
+//   POST /start    (Bearer)  opens the session at once when the folder holds a pairing (pairing.json);
+//                            else leaves it 'connecting' with a fresh random QR text until paired
 //   POST /stop     (Bearer)  closes the session
+//   POST /test/pair (Bearer) plays the phone scanning the QR (nothing in the program calls it): keeps the
+//                            pairing in pairing.json and opens the session; 409 when no QR is waiting
 //   POST /send     (Bearer)  {to, message, attachments?} -> 202, one JSON line appended to sent.log
 //   WS   /events   (Bearer)  {event, data} frames on connection changes (when enableWebSocket)
 // A missing or wrong token gets 401. Prints "listening <port>" once bound.
@@ -22,6 +25,8 @@ const config = readJson('config.json');
 const identity = readJson('instance-identity.json');
 const startedAt = Date.now();
 let connection = 'close';
+let qr = null;
+const pairingFile = path.join(folder, 'pairing.json');
 const sockets = new Set();
 
 const uptime = () => (Date.now() - startedAt) / 1000;
@@ -62,12 +67,25 @@ async function handle(req, res) {
   const route = `${req.method} ${url.pathname}`;
   if (route === 'GET /health') return reply(res, 200, { status: 'ok', uptime: uptime(), connection });
   if (route === 'GET /identity') return reply(res, 200, { instanceId: identity.instanceId, name: identity.name || config.name, connection, uptime: uptime() });
-  if (!['GET /status', 'POST /start', 'POST /stop', 'POST /send'].includes(route)) return reply(res, 404, { error: 'not found' });
+  if (!['GET /status', 'POST /start', 'POST /stop', 'POST /send', 'POST /test/pair'].includes(route)) return reply(res, 404, { error: 'not found' });
   if (!authorized(req)) return reply(res, 401, { error: 'unauthorized' });
 
-  if (route === 'GET /status') return reply(res, 200, { status: connection, qr: null });
-  if (route === 'POST /start') { setConnection('open'); return reply(res, 200, { status: connection }); }
-  if (route === 'POST /stop') { setConnection('close'); return reply(res, 200, { status: connection }); }
+  if (route === 'GET /status') return reply(res, 200, { status: connection, qr });
+  if (route === 'POST /start') {
+    if (connection !== 'open' && !fs.existsSync(pairingFile)) {
+      qr = qr || `2@${crypto.randomBytes(24).toString('base64')},${crypto.randomBytes(32).toString('base64')}`;
+      setConnection('connecting');
+    } else setConnection('open');
+    return reply(res, 200, { status: connection });
+  }
+  if (route === 'POST /test/pair') {
+    if (!qr) return reply(res, 409, { error: 'no QR waiting for a scan' });
+    fs.writeFileSync(pairingFile, JSON.stringify({ pairedAt: new Date().toISOString() }));
+    qr = null;
+    setConnection('open');
+    return reply(res, 200, { status: connection });
+  }
+  if (route === 'POST /stop') { qr = null; setConnection('close'); return reply(res, 200, { status: connection }); }
 
   let body;
   try { body = JSON.parse(await readBody(req)); } catch { return reply(res, 400, { error: 'invalid json' }); }

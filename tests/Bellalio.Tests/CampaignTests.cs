@@ -260,7 +260,7 @@ public sealed class CampaignTests : IAsyncLifetime
         }).ToList();
     }
 
-    /// <summary>Runs stubs/whatsapp-server from a folder holding its config and identity, and opens its session.</summary>
+    /// <summary>Runs stubs/whatsapp-server from a folder holding its config and identity, opens its session and pairs it.</summary>
     private async Task StartInstanceAsync()
     {
         File.Copy(Path.Combine(TestStubs.RepoRoot(), "stubs", "whatsapp-server", "index.js"), Path.Combine(_folder, "index.js"));
@@ -280,6 +280,7 @@ public sealed class CampaignTests : IAsyncLifetime
         var api = new ServerApiService();
         api.SetAuthToken(_token);
         Assert.True(await api.StartAsync(_port));
+        await TestStubs.PairAsync(_port, _token);
     }
 
     private static async Task WaitUntilAsync(Func<bool> condition)

@@ -86,7 +86,13 @@ public sealed class InstanceTests : IAsyncLifetime
         Assert.Null(await api.GetStatusAsync(config.Port));
         api.SetAuthToken(config.AuthToken);
         Assert.True(await api.StartAsync(config.Port));
-        Assert.Equal("open", (await api.GetStatusAsync(config.Port))?.Status);
+        // Never paired: the status carries the QR the instance screen draws (WaitingForPairing) until the phone scans it.
+        var waiting = await api.GetStatusAsync(config.Port);
+        Assert.False(string.IsNullOrWhiteSpace(waiting?.Qr));
+        Assert.NotEqual("open", waiting!.Status);
+        await TestStubs.PairAsync(config.Port, config.AuthToken);
+        var paired = await api.GetStatusAsync(config.Port);
+        Assert.Equal(("open", null), (paired?.Status, paired?.Qr));
 
         Assert.Equal(SendResultStatus.Sent,
             await api.SendMessageAsync(config.Port, "5511987654321@s.whatsapp.net", "Olá", null, config.AuthToken));

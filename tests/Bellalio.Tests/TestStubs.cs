@@ -35,6 +35,15 @@ internal static class TestStubs
         return process;
     }
 
+    /// <summary>The phone's scan of the QR that stubs/whatsapp-server shows after POST /start.</summary>
+    public static async Task PairAsync(int port, string token)
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/test/pair");
+        request.Headers.Authorization = new("Bearer", token);
+        (await http.SendAsync(request)).EnsureSuccessStatusCode();
+    }
+
     /// <summary>The R2 stand-in serving <paramref name="folder"/>, with the `cloudflare` row pointed at it.</summary>
     public static Process StartR2(string folder)
     {
