@@ -312,7 +312,13 @@ public partial class App : Application
     /// Steps run in this order: the view model's timers are stopped first, then the active send is
     /// cancelled, and then managed processes are stopped, all before the host itself is stopped.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
+    {
+        WaitWithDispatcher(OnExitCoreAsync());
+        base.OnExit(e);
+    }
+
+    private async Task OnExitCoreAsync()
     {
         Log.Information("Bellalio encerrando...");
 
@@ -340,7 +346,13 @@ public partial class App : Application
             // services resolved above.
             _host.Dispose();
         }
+    }
 
-        base.OnExit(e);
+    private static void WaitWithDispatcher(Task task)
+    {
+        var frame = new DispatcherFrame();
+        task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+        Dispatcher.PushFrame(frame);
+        task.GetAwaiter().GetResult();
     }
 }
