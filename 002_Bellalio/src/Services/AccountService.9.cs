@@ -68,6 +68,7 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
         DateTime? expiration = r2.IsDBNull(r2.GetOrdinal("dataVencimento")) ? null : r2.GetDateTime("dataVencimento");
         var planName = r2.IsDBNull(r2.GetOrdinal("planoNome")) ? null : r2.GetString("planoNome");
         var assinaturaNome = r2.IsDBNull(r2.GetOrdinal("assinaturaNome")) ? null : r2.GetString("assinaturaNome");
+        if (r2.IsDBNull(r2.GetOrdinal("limiteEnvio"))) return false;
         var sendLimit = r2.GetInt32("limiteEnvio");
         var computerIdentifierOrdinal = r2.GetOrdinal("computadorIdentificador");
         // Convert.ToString accepts whatever type the column returns and always yields a string.
