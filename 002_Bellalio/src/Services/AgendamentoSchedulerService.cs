@@ -47,6 +47,8 @@ public class AgendamentoSchedulerService : IAgendamentoSchedulerService, IDispos
     private readonly Dictionary<int, int> _totalEnvio = new();
     private readonly Dictionary<int, int> _processadosLista = new();
     private readonly Dictionary<int, int> _falhasDisponibilidade = new();
+    /// <summary>Envios que o servidor enfileirou (Pending): o resultado real virá depois.</summary>
+    private readonly HashSet<int> _aguardandoResultado = new();
     private IReadOnlyList<ServerInstanceViewModel> _servers = Array.Empty<ServerInstanceViewModel>();
     private IReadOnlyList<SendingInstanceTarget>? _alvosDiretos;
     private bool _disposed;
@@ -1004,6 +1006,10 @@ public class AgendamentoSchedulerService : IAgendamentoSchedulerService, IDispos
                 // (Sent/Failed) virá por mensagem-status.
                 if (resultado == SendResultStatus.Pending)
                 {
+                    lock (_gate)
+                    {
+                        if (int.TryParse(contato.Id, out var envioId)) _aguardandoResultado.Add(envioId);
+                    }
                     Log.Information("Agendamento {Id}: resultado Pending para {Destino} — não consome cota.",
                         ag.Id, destination);
                     return;
@@ -1178,8 +1184,11 @@ public class AgendamentoSchedulerService : IAgendamentoSchedulerService, IDispos
 
         // Aceita também registros que já estão em status 1 (Pending) mas sem resultado real —
         // podem ser órfãos de um tick anterior onde o envio falhou/cancelou silenciosamente.
+        // Os que o servidor já enfileirou (resultado Pending) não são enviados de novo.
+        int[] aguardando;
+        lock (_gate) aguardando = _aguardandoResultado.ToArray();
         var pendentes = registros
-            .Where(r => r.EnvioStatus <= 1 && string.Equals(r.Enviar, "S", StringComparison.OrdinalIgnoreCase))
+            .Where(r => r.EnvioStatus <= 1 && !aguardando.Contains(r.Id) && string.Equals(r.Enviar, "S", StringComparison.OrdinalIgnoreCase))
             .Select(e => new Contact
             {
                 Id = e.Id.ToString(),
