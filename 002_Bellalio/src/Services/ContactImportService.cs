@@ -103,10 +103,12 @@ public class ContactImportService : IContactImportService
                     continue;
                 }
 
-                // Name and phone always come from the first two columns, whatever order the header
-                // gives.
-                var name = fields[0].Trim().Trim('"');
-                var phone = NormalizePhone(fields[1].Trim().Trim('"'));
+                // Name and phone come from the header's columns when it names them, otherwise from
+                // the first two columns.
+                var nameIdx = headerMap != null && headerMap[0] >= 0 ? headerMap[0] : 0;
+                var phoneIdx = headerMap != null && headerMap[1] >= 0 ? headerMap[1] : 1;
+                var name = nameIdx < fields.Length ? fields[nameIdx].Trim().Trim('"') : string.Empty;
+                var phone = NormalizePhone(phoneIdx < fields.Length ? fields[phoneIdx].Trim().Trim('"') : string.Empty);
 
                 if (string.IsNullOrWhiteSpace(name))
                 {
