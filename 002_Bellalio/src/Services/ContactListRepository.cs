@@ -1326,12 +1326,12 @@ public class ContactListRepository : IContactListRepository
 
                     // Recupera os IDs gerados para popular o cache e subsequentes updates
                     var findSb = new StringBuilder(@"
-                        SELECT id, listaNomeId, fone FROM lista
+                        SELECT id, listaNomeId, fone, dddId FROM lista
                         WHERE delete_at IS NULL AND (");
                     // The multi-row INSERT returns only one LAST_INSERT_ID, so new ids are read
-                    // back by list and phone. Any live row with the same listaNomeId and fone also
-                    // matches, whatever its dddId. A read row is tied to the first queued entry
-                    // whose list and phone match, with phone compared ignoring case. Each match
+                    // back by list and phone. Any live row with the same listaNomeId and fone is
+                    // also read, whatever its dddId. A read row is tied to the first queued entry
+                    // whose list, DDD and phone match, with phone compared ignoring case. Each match
                     // records the id under that entry's phone key. Later rows for the same key
                     // then become updates instead of a second insert.
                     await using var findIds = new MySqlCommand(string.Empty, conn, tx);
@@ -1350,7 +1350,8 @@ public class ContactListRepository : IContactListRepository
                         var id = findReader.GetInt32("id");
                         var ln = findReader.GetInt32("listaNomeId");
                         var f = findReader.GetString("fone") ?? string.Empty;
-                        var idx = pendingInserts.FindIndex(p => p.listaNomeId == ln && string.Equals(p.phone, f, StringComparison.OrdinalIgnoreCase));
+                        int? d = findReader.IsDBNull(findReader.GetOrdinal("dddId")) ? null : findReader.GetInt32("dddId");
+                        var idx = pendingInserts.FindIndex(p => p.listaNomeId == ln && p.contact.DddId == d && string.Equals(p.phone, f, StringComparison.OrdinalIgnoreCase));
                         if (idx >= 0)
                         {
                             var phoneKey = pendingInserts[idx].phoneKey;
