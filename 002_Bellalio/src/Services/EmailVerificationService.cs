@@ -556,13 +556,14 @@ public class EmailVerificationService : IEmailVerificationService
         await writer.WriteLineAsync($"To: {to}");
         await writer.WriteLineAsync("MIME-Version: 1.0");
         await writer.WriteLineAsync("Content-Type: text/html; charset=utf-8");
-        await writer.WriteLineAsync("Content-Transfer-Encoding: 8bit");
+        await writer.WriteLineAsync("Content-Transfer-Encoding: base64");
         // The blank line ends the headers. Everything after it is the body.
         await writer.WriteLineAsync("");
 
-        // Reading back line by line splits the HTML at any line break and rewrites each line with
-        // the writer's newline.
-        using var ms = new MemoryStream(Encoding.UTF8.GetBytes(htmlBody));
+        // The HTML is base64-encoded in 76-character lines. Reading back line by line rewrites each
+        // line with the writer's newline.
+        using var ms = new MemoryStream(Encoding.ASCII.GetBytes(
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(htmlBody), Base64FormattingOptions.InsertLineBreaks)));
         using var bodyReader = new StreamReader(ms, Encoding.UTF8);
         string? bodyLine;
         while ((bodyLine = await bodyReader.ReadLineAsync(ct)) != null)
