@@ -189,9 +189,9 @@ public class InstallService : IInstallService
         return new ServerInstance
         {
             Id = identity.InstanceId,
-            Name = config.Name,
+            Name = identity.Name,
             FolderPath = instanceFolder,
-            Port = config.Port,
+            Port = identity.Port,
             Status = ServerStatus.Stopped,
             CreatedAt = identity.CreatedAtUtc.ToLocalTime()
         };
