@@ -56,7 +56,7 @@ public class MailService : IMailService
         }
 
         var reader = new System.IO.StreamReader(effectiveStream, System.Text.Encoding.ASCII, false, 1024, leaveOpen: true);
-        var writer = new System.IO.StreamWriter(effectiveStream, System.Text.Encoding.ASCII, 1024, leaveOpen: true) { AutoFlush = true };
+        var writer = new System.IO.StreamWriter(effectiveStream, new System.Text.UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
 
         // Aguarda 220 inicial
         await ReadResponseAsync(reader, ct);
@@ -79,32 +79,36 @@ public class MailService : IMailService
             effectiveStream = ssl;
 
             reader = new System.IO.StreamReader(effectiveStream, System.Text.Encoding.ASCII, false, 1024, leaveOpen: true);
-            writer = new System.IO.StreamWriter(effectiveStream, System.Text.Encoding.ASCII, 1024, leaveOpen: true) { AutoFlush = true };
+            writer = new System.IO.StreamWriter(effectiveStream, new System.Text.UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true };
 
             // EHLO após TLS
             await writer.WriteLineAsync(("EHLO " + Environment.MachineName).AsMemory(), ct);
             await ReadResponseAsync(reader, ct);
         }
 
+        if (ssl == null)
+            throw new InvalidOperationException("Servidor SMTP não oferece conexão TLS; credenciais não enviadas.");
+
         // AUTH LOGIN
         await writer.WriteLineAsync("AUTH LOGIN".AsMemory(), ct);
-        await ReadResponseAsync(reader, ct); // 334
+        EnsureReply(await ReadResponseAsync(reader, ct), "334"); // 334
         await writer.WriteLineAsync(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(user)).AsMemory(), ct);
-        await ReadResponseAsync(reader, ct); // 334
+        EnsureReply(await ReadResponseAsync(reader, ct), "334"); // 334
         await writer.WriteLineAsync(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(password)).AsMemory(), ct);
-        await ReadResponseAsync(reader, ct); // 235 ou 535 (falha)
+        EnsureReply(await ReadResponseAsync(reader, ct), "235"); // 235 ou 535 (falha)
 
         // MAIL FROM
         await writer.WriteLineAsync(("MAIL FROM:<" + from + ">").AsMemory(), ct);
-        await ReadResponseAsync(reader, ct);
+        EnsureReply(await ReadResponseAsync(reader, ct), "250");
 
         // RCPT TO
         await writer.WriteLineAsync(("RCPT TO:<" + to + ">").AsMemory(), ct);
-        await ReadResponseAsync(reader, ct);
+        // 250, 251 and 252 all accept the recipient.
+        EnsureReply(await ReadResponseAsync(reader, ct), "25");
 
         // DATA
         await writer.WriteLineAsync("DATA".AsMemory(), ct);
-        await ReadResponseAsync(reader, ct); // 354
+        EnsureReply(await ReadResponseAsync(reader, ct), "354"); // 354
 
         // Headers + body
         await writer.WriteLineAsync(("From: " + from).AsMemory(), ct);
@@ -117,7 +121,7 @@ public class MailService : IMailService
         await writer.WriteAsync(htmlBody.AsMemory(), ct);
         await writer.WriteLineAsync("".AsMemory(), ct);
         await writer.WriteLineAsync(".".AsMemory(), ct);
-        await ReadResponseAsync(reader, ct);
+        EnsureReply(await ReadResponseAsync(reader, ct), "250");
 
         // QUIT
         await writer.WriteLineAsync("QUIT".AsMemory(), ct);
@@ -132,6 +136,12 @@ public class MailService : IMailService
     private static string StripLineBreaks(string? value)
     {
         return value?.Replace("\r", string.Empty).Replace("\n", string.Empty) ?? string.Empty;
+    }
+
+    private static void EnsureReply(List<string> response, string code)
+    {
+        if (response.Count == 0 || !response[^1].StartsWith(code, StringComparison.Ordinal))
+            throw new InvalidOperationException("Resposta SMTP inesperada: " + (response.Count == 0 ? "(vazia)" : response[^1]));
     }
 
     private static bool SupportsStartTls(List<string> response)
