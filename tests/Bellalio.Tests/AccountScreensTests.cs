@@ -51,6 +51,10 @@ public sealed class AccountScreensTests : IDisposable
         var code6 = whatsAppCode.Groups[1].Value + whatsAppCode.Groups[2].Value;
         Assert.False(whatsAppCodes.VerifyCode(Other(code6)));
         Assert.True(whatsAppCodes.VerifyCode(code6));
+        // A phone of area code 55, entered as the user types it (DDD + number), still gets the country code.
+        var fone55 = "55" + Random.Shared.NextInt64(900000000, 999999999);
+        await whatsAppCodes.SendCodeAsync(fone55);
+        LastLine(whatsapp, "number", $"55{fone55}@s.whatsapp.net");
 
         // Step 3: the account, with its 3-day demonstration.
         var account = await accounts.CreateAccountAsync(TestAccounts.NewCnpj(), "EMPRESA CADASTRO LTDA", "EMPRESA CADASTRO", null,

@@ -56,7 +56,9 @@ namespace Bellalio.Services
                     ?? throw new InvalidOperationException("Configuração da API WhatsApp não encontrada no banco de dados.");
 
                 var digits = new string(phone.Where(char.IsDigit).ToArray());
-                if (!digits.StartsWith("55")) digits = "55" + digits;
+                // A national number (area code + subscriber) has at most 11 digits, so it lacks the
+                // country code even when its area code is 55.
+                if (!digits.StartsWith("55") || digits.Length <= 11) digits = "55" + digits;
                 var remoteJid = digits + "@s.whatsapp.net";
 
                 // Splits the six digits 3+3 for display, e.g. "042917" → "042.917".
