@@ -1379,6 +1379,16 @@ public partial class LoginViewModel : ObservableObject
             IsEmailVerificationLoading = false;
         }
 
+        // Edits made while the re-check was awaiting were ignored by OnRegisterEmailChanged,
+        // so the field is compared again before marking it validated.
+        if (!string.Equals(RegisterEmail.Trim().ToLowerInvariant(), email, StringComparison.OrdinalIgnoreCase))
+        {
+            ResetEmailCodeState();
+            EmailVerificationError = "O e-mail foi alterado. Envie um novo código para o e-mail atual.";
+            HasEmailVerificationError = true;
+            return;
+        }
+
         IsEmailValidated = true;
         EmailVerificationSuccess = "E-mail validado com sucesso.";
         HasEmailVerificationSuccess = true;
