@@ -818,19 +818,28 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
         await _accountService.ClearCurrentAccountAsync();
         InvalidateAllOwnershipCaches();
         _pollTimer.Stop();
-        foreach (var server in Servers)
+        await _serverLock.WaitAsync();
+        try
         {
-            try
+            foreach (var server in Servers)
             {
-                server.StopStatusPolling();
-                await server.DisposeAsync();
+                try
+                {
+                    server.StopStatusPolling();
+                    await server.DisposeAsync();
+                }
+                catch (Exception ex)
+                {
+                    Log.Warning(ex, "Falha ao descartar instância durante logoff");
+                }
             }
-            catch (Exception ex)
-            {
-                Log.Warning(ex, "Falha ao descartar instância durante logoff");
-            }
+            Servers.Clear();
+            ActiveBarServer = null;
         }
-        Servers.Clear();
+        finally
+        {
+            _serverLock.Release();
+        }
         HasServers = false;
         IsAuthenticated = false;
         CurrentUserName = "Perfil";
@@ -990,15 +999,14 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
     private string _actionSendStateText = "Indisponível";
 
     /// <summary>
-    /// Starts are allowed only from Ready. Paused, Pausing and Canceling also pass this check, and
-    /// ExecuteSendAsync re-validates everything after the confirmation dialog.
+    /// Starts are allowed only from Ready.
     /// </summary>
     public bool CanExecuteSend =>
         ActiveBarServer is not null &&
         ActionRecipientCount > 0 &&
         IsMessageContentReady &&
         _accountService.HasActiveSubscription &&
-        ActionSendState is SendingState.Ready or SendingState.Paused or SendingState.Pausing or SendingState.Canceling;
+        ActionSendState is SendingState.Ready;
 
     private bool IsMessageContentReady
     {
@@ -1468,6 +1476,10 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
                     Log.Warning(ex, "Falha ao descartar instância removida da barra");
                 }
                 Servers.Remove(server);
+                if (ActiveBarServer == server)
+                {
+                    ActiveBarServer = null;
+                }
                 Log.Information("Instância removida da barra: {Name}", server.Name);
             }
 
