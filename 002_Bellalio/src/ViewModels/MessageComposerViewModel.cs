@@ -277,7 +277,15 @@ public partial class MessageComposerViewModel : ObservableObject
 
             // The whole local list is handed to the repository with the subscription id, not just
             // the edited campaign, so _allCampaigns must hold every campaign that should remain.
-            await _campaignRepository.SaveAsync(_allCampaigns, assId);
+            try
+            {
+                await _campaignRepository.SaveAsync(_allCampaigns, assId);
+            }
+            catch
+            {
+                if (isNew) _allCampaigns.Remove(campaign);
+                throw;
+            }
 
             // Update UI
             Campaigns = new ObservableCollection<Campaign>(_allCampaigns);
@@ -375,9 +383,17 @@ public partial class MessageComposerViewModel : ObservableObject
             PreviewText = string.Empty;
             return;
         }
-        var first = _navigationService.Recipients is not null
-            ? await _navigationService.Recipients.GetFirstContactOrDefaultAsync()
-            : null;
+        Contact? first = null;
+        try
+        {
+            first = _navigationService.Recipients is not null
+                ? await _navigationService.Recipients.GetFirstContactOrDefaultAsync()
+                : null;
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Warning(ex, "Erro ao obter contato para pré-visualização");
+        }
         // With no recipient source or no contact, a blank Contact fills the placeholders, so the
         // preview still renders.
         var sample = first ?? new Contact();
