@@ -18,6 +18,7 @@ public partial class SendDashboardViewModel : ObservableObject
     private readonly IAccountService _accountService;
     private readonly IToastService _toastService;
     private bool _initialized;
+    private bool _reloadPending;
 
     #endregion
 
@@ -229,9 +230,14 @@ public partial class SendDashboardViewModel : ObservableObject
 
     private async Task LoadDashboardDataAsync()
     {
-        // A load requested while another is running is dropped, not queued. It covers refreshes,
-        // filter changes and the initial load alike.
-        if (IsLoading) return;
+        // A load requested while another is running is not started at once; a single follow-up
+        // load runs after the current one ends. It covers refreshes, filter changes and the
+        // initial load alike.
+        if (IsLoading)
+        {
+            _reloadPending = true;
+            return;
+        }
 
         if (!_accountService.HasCurrentAccount || 
             _accountService.CurrentAssinaturaId is null)
@@ -340,6 +346,12 @@ public partial class SendDashboardViewModel : ObservableObject
         finally
         {
             IsLoading = false;
+        }
+
+        if (_reloadPending)
+        {
+            _reloadPending = false;
+            await LoadDashboardDataAsync();
         }
     }
 
