@@ -39,10 +39,18 @@ namespace Bellalio.Views
         {
             if (e.Key == Key.Enter)
             {
-                if (this.DataContext is ContactEditViewModel viewModel)
+                var focused = Keyboard.FocusedElement as UIElement;
+                // Enter on the save button runs the save; on any other element it moves focus on.
+                if (focused == SaveButton && this.DataContext is ContactEditViewModel viewModel)
                 {
-                    // Enter always runs CancelCommand, whichever element has focus.
-                    viewModel.CancelCommand.Execute(null);
+                    if (viewModel.SaveCommand.CanExecute(null))
+                    {
+                        await viewModel.SaveCommand.ExecuteAsync(null);
+                    }
+                }
+                else
+                {
+                    focused?.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                 }
                 e.Handled = true;
             }
