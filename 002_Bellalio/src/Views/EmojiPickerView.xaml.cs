@@ -28,7 +28,16 @@ namespace Bellalio.Views
             SyncLoadingOverlay();
         }
 
-        private void OnLoaded(object sender, RoutedEventArgs e) => SyncLoadingOverlay();
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            // Reattached on load because unloading detaches it; removed first so it is never doubled.
+            if (DataContext is System.ComponentModel.INotifyPropertyChanged vm)
+            {
+                vm.PropertyChanged -= OnViewModelPropertyChanged;
+                vm.PropertyChanged += OnViewModelPropertyChanged;
+            }
+            SyncLoadingOverlay();
+        }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
