@@ -40,6 +40,14 @@ public partial class LoginView : System.Windows.Controls.UserControl
             // From here on, bindings in the XAML resolve against LoginViewModel and not
             // MainViewModel.
             DataContext = _vm;
+        }
+        else
+        {
+            _vm = DataContext as LoginViewModel;
+        }
+
+        if (_vm is not null)
+        {
             _vm.AuthenticationSucceeded += OnAuthenticationSucceeded;
             _vm.LoginCredentialsCleared += OnLoginCredentialsCleared;
             _vm.PropertyChanged += OnPropertyChanged;
