@@ -74,9 +74,9 @@ public partial class SendingParametersView : System.Windows.Controls.UserControl
             return;
         }
 
-        // The limit counts the text as it would be with the input inserted at the caret, capped at
+        // The limit counts the text as it would be with the input replacing the selection, capped at
         // 5 characters as in "08:30".
-        var proposedText = textBox.Text.Insert(textBox.CaretIndex, e.Text);
+        var proposedText = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, e.Text);
         if (proposedText.Length > 5)
         {
             e.Handled = true;
