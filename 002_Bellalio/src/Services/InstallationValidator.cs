@@ -172,7 +172,7 @@ public class InstallationValidator : IInstallationValidator
             // platform-specific path.
             var requiredPackages = new[]
             {
-                Path.Combine("@whiskeysockets", "bellalio"),
+                Path.Combine("@whiskeysockets", "baileys"),
                 Path.Combine("@hapi", "boom"),
                 "express",
                 "pino"
