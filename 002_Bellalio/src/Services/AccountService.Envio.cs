@@ -187,8 +187,7 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
 
         // This is the number of rows inserted. It is 0 when every contact is already queued or the
         // list does not belong to the subscription.
-        var rowsAffected = await cmd.ExecuteNonQueryAsync(ct);
-        return rowsAffected;
+        return await cmd.ExecuteNonQueryAsync(ct);
     }
 
     public async Task UpdateEnvioStatusAsync(int contaId, int assinaturaId, int envioId, int envioStatus, CancellationToken ct = default)

@@ -434,7 +434,7 @@ public partial class AccountService : IAccountService, ILicenseCacheInvalidation
                     insCmd.Parameters.AddWithValue("@computadorNome", (object?)computerName ?? DBNull.Value);
                     // Name fallback order is the trimmed custom name, then the trimmed plan name,
                     // then "Assinatura". For example, nome "  " with plan " Pro " stores "Pro".
-                    insCmd.Parameters.AddWithValue("@nomePersonalizado", (object)(string.IsNullOrWhiteSpace(nome) ? (string.IsNullOrWhiteSpace(planoNome) ? "Assinatura" : planoNome.Trim()) : nome.Trim()));
+                    insCmd.Parameters.AddWithValue("@nomePersonalizado", string.IsNullOrWhiteSpace(nome) ? (string.IsNullOrWhiteSpace(planoNome) ? "Assinatura" : planoNome.Trim()) : nome.Trim());
 
                     // The INSERT yields no result set, so the scalar is the id from SELECT
                     // LAST_INSERT_ID(). That value is per connection, so inserts on other

@@ -1134,10 +1134,10 @@ public class AgendamentoSchedulerService : IAgendamentoSchedulerService, IDispos
     /// <summary>Calcula o início da próxima janela e grava no snapshot para UI/progresso.</summary>
     private void AtualizarProximoParaProximaJanela(Agendamento ag)
     {
-        var prossimaJanela = ag.FindProximaJanela(DateTime.Now);
+        var proximaJanela = ag.FindProximaJanela(DateTime.Now);
         lock (_gate)
         {
-            _proximoEnvioEm[ag.Id] = prossimaJanela?.Quando;
+            _proximoEnvioEm[ag.Id] = proximaJanela?.Quando;
         }
     }
 

@@ -436,18 +436,18 @@ public class ContactListRepository : IContactListRepository
             }
 
             // 2. Remove DIRETAMENTE todos os contatos da lista (delete_at is null ou não null)
-            await using (var delEnvio = new MySqlCommand("DELETE FROM lista WHERE listaNomeId = @listaNomeId", conn, tx))
+            await using (var delContatos = new MySqlCommand("DELETE FROM lista WHERE listaNomeId = @listaNomeId", conn, tx))
             {
-                delEnvio.Parameters.AddWithValue("@listaNomeId", listaNomeId);
-                await delEnvio.ExecuteNonQueryAsync(ct);
+                delContatos.Parameters.AddWithValue("@listaNomeId", listaNomeId);
+                await delContatos.ExecuteNonQueryAsync(ct);
             }
 
             // 3. Remove a própria lista (subgrupo)
-            await using (var delEnvio = new MySqlCommand("DELETE FROM listaNome WHERE id = @id AND assinaturaId = @aid", conn, tx))
+            await using (var delLista = new MySqlCommand("DELETE FROM listaNome WHERE id = @id AND assinaturaId = @aid", conn, tx))
             {
-                delEnvio.Parameters.AddWithValue("@id", listaNomeId);
-                delEnvio.Parameters.AddWithValue("@aid", assinaturaId);
-                var affected = await delEnvio.ExecuteNonQueryAsync(ct);
+                delLista.Parameters.AddWithValue("@id", listaNomeId);
+                delLista.Parameters.AddWithValue("@aid", assinaturaId);
+                var affected = await delLista.ExecuteNonQueryAsync(ct);
                 // The false return covers both a missing list and a list from another
                 // subscription. Neither case leaves any change behind.
                 if (affected == 0)
@@ -1258,7 +1258,7 @@ public class ContactListRepository : IContactListRepository
                 }
             }
 
-            int totalt = 0;
+            int processedRows = 0;
             // Acumuladores para lote — inserts/updates de contatos são enviados em blocos
             var pendingInserts = new List<(int groupId, int listaNomeId, Contact contact, string phone, string phoneKey)>();
             // Only contacts wait in these queues. Groups and lists are written right away, because
@@ -1368,7 +1368,7 @@ public class ContactListRepository : IContactListRepository
                 // Cancellation is checked once per row. Any write already made is undone by the
                 // rollback in the catch block.
                 ct.ThrowIfCancellationRequested();
-                var reportCount = Interlocked.Increment(ref totalt);
+                var reportCount = Interlocked.Increment(ref processedRows);
                 // Reports every 25 rows and on the last row, capped at 99 so that 100 is sent only
                 // once every row has been processed. Example: row 50 of 200 reports 25. Row 200 of
                 // 200 computes 100 but reports 99.
@@ -1378,7 +1378,7 @@ public class ContactListRepository : IContactListRepository
                 var nomeGrupo = (row.GroupName ?? string.Empty).Trim();
                 // A row with a blank group is skipped before any list or contact work. A row with
                 // a blank list has already created or renamed its group before it is skipped at
-                // 1268.
+                // step 4.
                 if (string.IsNullOrWhiteSpace(nomeGrupo)) continue;
 
                 // 3. Garantir grupo existe (cache → id → nome → INSERT)

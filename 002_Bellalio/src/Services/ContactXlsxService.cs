@@ -194,21 +194,21 @@ public class ContactXlsxService : IContactXlsxService
                 // There are three accepted shapes: group only, group plus list, or group plus list
                 // plus name with a phone or ContatoId. Anything else is invalid, e.g. a name with
                 // neither phone nor ContatoId, or a phone without a list.
-                var isCreateContactRow = hasGroup && !hasListName && !hasName && !hasPhone && !hasContatoId;
+                var isGroupOnlyRow = hasGroup && !hasListName && !hasName && !hasPhone && !hasContatoId;
                 var isCreateListRow = hasGroup && hasListName && !hasName && !hasPhone && !hasContatoId;
                 var isUpdateContactRow = hasGroup && hasListName && hasName && (hasPhone || hasContatoId);
 
-                if (!isCreateContactRow && !isCreateListRow && !isUpdateContactRow)
+                if (!isGroupOnlyRow && !isCreateListRow && !isUpdateContactRow)
                 {
                     invalidCount++;
                     errors.Add($"Linha {rowNum}: formato inválido. Informe grupo+lista+nome+telefone para inclusão, ou grupo+lista+nome+ContatoId para atualização.");
                     continue;
                 }
 
-                if (!Bellalio.Helpers.ContactFieldValidator.IsValidGroupName(groupNameRaw!) || groupNameRaw!.Trim().Length > 15)
+                if (!Bellalio.Helpers.ContactFieldValidator.IsValidGroupName(groupNameRaw!) || groupNameRaw!.Trim().Length > Bellalio.Helpers.ContactFieldValidator.GroupNameMaxLength)
                 {
                     invalidCount++;
-                    errors.Add($"Linha {rowNum}: grupo inválido. Utilize letras, números, espaços e hífen, com no máximo {15} caracteres.");
+                    errors.Add($"Linha {rowNum}: grupo inválido. Utilize letras, números, espaços e hífen, com no máximo {Bellalio.Helpers.ContactFieldValidator.GroupNameMaxLength} caracteres.");
                     continue;
                 }
 
@@ -228,7 +228,7 @@ public class ContactXlsxService : IContactXlsxService
                     fileGroups[groupNameNorm] = grupoId;
 
                 // A group-only row is added with no list or contact and counts toward ValidCount.
-                if (isCreateContactRow)
+                if (isGroupOnlyRow)
                 {
                     rows.Add(new ContactImportRow
                     {
@@ -242,10 +242,10 @@ public class ContactXlsxService : IContactXlsxService
                     continue;
                 }
 
-                if (!Bellalio.Helpers.ContactFieldValidator.IsValidListName(listNameRaw!) || listNameRaw!.Trim().Length > 15)
+                if (!Bellalio.Helpers.ContactFieldValidator.IsValidListName(listNameRaw!) || listNameRaw!.Trim().Length > Bellalio.Helpers.ContactFieldValidator.ListNameMaxLength)
                 {
                     invalidCount++;
-                    errors.Add($"Linha {rowNum}: nome da lista inválido. Utilize letras, números, espaços e hífen, com no máximo {15} caracteres.");
+                    errors.Add($"Linha {rowNum}: nome da lista inválido. Utilize letras, números, espaços e hífen, com no máximo {Bellalio.Helpers.ContactFieldValidator.ListNameMaxLength} caracteres.");
                     continue;
                 }
 
@@ -301,10 +301,10 @@ public class ContactXlsxService : IContactXlsxService
                 }
 
                 var nomeContato = Bellalio.Helpers.ContactFieldValidator.SanitizeContactName(nomeContatoRaw!);
-                if (string.IsNullOrWhiteSpace(nomeContato) || nomeContato.Length > 100)
+                if (string.IsNullOrWhiteSpace(nomeContato) || nomeContato.Length > Bellalio.Helpers.ContactFieldValidator.ContactNameMaxLength)
                 {
                     invalidCount++;
-                    errors.Add($"Linha {rowNum}: nome do contato vazio após limpeza de caracteres ou excede {100} caracteres.");
+                    errors.Add($"Linha {rowNum}: nome do contato vazio após limpeza de caracteres ou excede {Bellalio.Helpers.ContactFieldValidator.ContactNameMaxLength} caracteres.");
                     continue;
                 }
 
@@ -365,7 +365,7 @@ public class ContactXlsxService : IContactXlsxService
                 {
                     telefone = Bellalio.Helpers.ContactFieldValidator.NormalizePhone(phoneRaw ?? string.Empty);
                     // The length limit applies to the normalized phone, not the raw cell text.
-                    if (telefone.Length < 8 || telefone.Length > 13)
+                    if (telefone.Length < 8 || telefone.Length > Bellalio.Helpers.ContactFieldValidator.PhoneMaxLength)
                     {
                         invalidCount++;
                         errors.Add($"Linha {rowNum}: telefone inválido.");
@@ -490,9 +490,9 @@ public class ContactXlsxService : IContactXlsxService
             var groupsToUpdateCount = 0;
             // Each value is the group id kept from the file. A group counts as an update if that
             // id exists or its name matches a stored group.
-            foreach (var (gName, gListaNomeId) in fileGroups)
+            foreach (var (gName, gGrupoId) in fileGroups)
             {
-                var dbGroupById = gListaNomeId.HasValue && existingGroupIdsSet.Contains(gListaNomeId.Value);
+                var dbGroupById = gGrupoId.HasValue && existingGroupIdsSet.Contains(gGrupoId.Value);
                 var dbGroupByName = existingGroupsList.Any(g => string.Equals(g.Name?.Trim(), gName, StringComparison.OrdinalIgnoreCase));
                 if (dbGroupById || dbGroupByName)
                     groupsToUpdateCount++;
@@ -825,8 +825,8 @@ public class ContactXlsxService : IContactXlsxService
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         var trimmed = value.Trim();
-        return trimmed.Length <= 45
+        return trimmed.Length <= Bellalio.Helpers.ContactFieldValidator.ParmMaxLength
             ? trimmed
-            : trimmed.Substring(0, 45);
+            : trimmed.Substring(0, Bellalio.Helpers.ContactFieldValidator.ParmMaxLength);
     }
 }
