@@ -86,22 +86,22 @@ public static class CnpjValidator
     public static string? Normalize(string cnpj)
     {
         // The output is never longer than the input, so the buffer is sized to it.
-        var sb = new char[cnpj.Length];
+        var buffer = new char[cnpj.Length];
         var count = 0;
 
         foreach (var c in cnpj)
         {
             if (c >= '0' && c <= '9')
             {
-                sb[count++] = c;
+                buffer[count++] = c;
             }
             else if (c >= 'A' && c <= 'Z')
             {
-                sb[count++] = c;
+                buffer[count++] = c;
             }
             else if (c >= 'a' && c <= 'z')
             {
-                sb[count++] = char.ToUpperInvariant(c);
+                buffer[count++] = char.ToUpperInvariant(c);
             }
             else if (c != ' ' && c != '-' && c != '.' && c != '/')
             {
@@ -111,7 +111,7 @@ public static class CnpjValidator
             }
         }
 
-        return new string(sb, 0, count);
+        return new string(buffer, 0, count);
     }
 
     private static int CharToValue(char c)

@@ -176,11 +176,11 @@ public class SendingParameters : INotifyPropertyChanged
             // Spreads the window evenly. For example, 3600 s and 60 messages give base 60 and a
             // range of 48–72 s. Math.Max(1) covers windows shorter than their message count.
             // Math.Round rounds halves to even, so 2.5 becomes 2.
-            var base1 = Math.Max(1, (int)Math.Round(janela.DuracaoSegundos / (double)janela.MaxMensagens));
-            var min = Math.Max(1, (int)Math.Floor(base1 * 0.80));
+            var baseSeconds = Math.Max(1, (int)Math.Round(janela.DuracaoSegundos / (double)janela.MaxMensagens));
+            var min = Math.Max(1, (int)Math.Floor(baseSeconds * 0.80));
             // Max is never below min. Base 1 gives floor 0.8 = 0, raised to 1, and ceil 1.2 = 2,
             // so the range is 1–2 s.
-            var max = Math.Max(min, (int)Math.Ceiling(base1 * 1.20));
+            var max = Math.Max(min, (int)Math.Ceiling(baseSeconds * 1.20));
             return (min, max);
         }
 

@@ -65,7 +65,7 @@ namespace Bellalio.Services
         {
             // Every path calls Complete or Fail before the scope is disposed. Exceptions are
             // logged and then rethrown to the caller.
-            using (var _t = _actionLog.BeginAction("NavigateTo", nameof(NavigationService)))
+            using (var timer = _actionLog.BeginAction("NavigateTo", nameof(NavigationService)))
             {
                 try
                 {
@@ -76,7 +76,7 @@ namespace Bellalio.Services
                         if (!CanAccessResource())
                         {
                             NavigateToSubscription();
-                            _t.Complete();
+                            timer.Complete();
                             return;
                         }
                     }
@@ -97,9 +97,9 @@ namespace Bellalio.Services
                     // as it was.
                     CurrentSection = SectionMap.TryGetValue(typeof(TViewModel), out var section) ? section : CurrentSection;
                     NavigationChanged?.Invoke();
-                    _t.Complete();
+                    timer.Complete();
                 }
-                catch (Exception ex) { _t.Fail(ex); throw; }
+                catch (Exception ex) { timer.Fail(ex); throw; }
             }
         }
 
@@ -121,14 +121,14 @@ namespace Bellalio.Services
 
         public void NavigateToSection(AppSection section)
         {
-            using (var _t = _actionLog.BeginAction("NavigateToSection", nameof(NavigationService)))
+            using (var timer = _actionLog.BeginAction("NavigateToSection", nameof(NavigationService)))
             {
                 try
                 {
                     if (!CanAccessResource())
                     {
                         NavigateToSubscription();
-                        _t.Complete();
+                        timer.Complete();
                         return;
                     }
                     // CurrentSection is assigned before the view model is resolved, so a
@@ -146,22 +146,22 @@ namespace Bellalio.Services
                         _ => CurrentViewModel
                     };
                     NavigationChanged?.Invoke();
-                    _t.Complete();
+                    timer.Complete();
                 }
-                catch (Exception ex) { _t.Fail(ex); throw; }
+                catch (Exception ex) { timer.Fail(ex); throw; }
             }
         }
 
         public void NavigateToServerDetail(ServerInstanceViewModel server)
         {
-            using (var _t = _actionLog.BeginAction("NavigateToServerDetail", nameof(NavigationService)))
+            using (var timer = _actionLog.BeginAction("NavigateToServerDetail", nameof(NavigationService)))
             {
                 try
                 {
                     if (!CanAccessResource())
                     {
                         NavigateToSubscription();
-                        _t.Complete();
+                        timer.Complete();
                         return;
                     }
                     // The caller's instance is shown as is, not resolved from the container, and
@@ -169,9 +169,9 @@ namespace Bellalio.Services
                     _currentViewModel = server;
                     CurrentSection = AppSection.Connections;
                     NavigationChanged?.Invoke();
-                    _t.Complete();
+                    timer.Complete();
                 }
-                catch (Exception ex) { _t.Fail(ex); throw; }
+                catch (Exception ex) { timer.Fail(ex); throw; }
             }
         }
 
@@ -220,7 +220,7 @@ namespace Bellalio.Services
         /// </summary>
         public async Task<bool> NavigateToAsync<TViewModel>() where TViewModel : ObservableObject
         {
-            using var _t = _actionLog.BeginAction("NavigateToAsync", nameof(NavigationService));
+            using var timer = _actionLog.BeginAction("NavigateToAsync", nameof(NavigationService));
             try
             {
                 if (!IsFreeScreen<TViewModel>())
@@ -230,7 +230,7 @@ namespace Bellalio.Services
                     if (!await ValidateLicenseFromDbAsync())
                     {
                         NavigateToSubscription();
-                        _t.Complete();
+                        timer.Complete();
                         return false;
                     }
                 }
@@ -245,15 +245,15 @@ namespace Bellalio.Services
                                 : (ObservableObject)_serviceProvider.GetRequiredService<TViewModel>();
                 CurrentSection = SectionMap.TryGetValue(typeof(TViewModel), out var section) ? section : CurrentSection;
                 NavigationChanged?.Invoke();
-                _t.Complete();
+                timer.Complete();
                 return true;
             }
-            catch (Exception ex) { _t.Fail(ex); throw; }
+            catch (Exception ex) { timer.Fail(ex); throw; }
         }
 
         public async Task<bool> NavigateToSectionAsync(AppSection section)
         {
-            using var _t = _actionLog.BeginAction("NavigateToSectionAsync", nameof(NavigationService));
+            using var timer = _actionLog.BeginAction("NavigateToSectionAsync", nameof(NavigationService));
             try
             {
                 if (!IsFreeScreen(section))
@@ -261,7 +261,7 @@ namespace Bellalio.Services
                     if (!await ValidateLicenseFromDbAsync())
                     {
                         NavigateToSubscription();
-                        _t.Complete();
+                        timer.Complete();
                         return false;
                     }
                 }
@@ -276,30 +276,30 @@ namespace Bellalio.Services
                     _ => CurrentViewModel
                 };
                 NavigationChanged?.Invoke();
-                _t.Complete();
+                timer.Complete();
                 return true;
             }
-            catch (Exception ex) { _t.Fail(ex); throw; }
+            catch (Exception ex) { timer.Fail(ex); throw; }
         }
 
         public async Task<bool> NavigateToServerDetailAsync(ServerInstanceViewModel server)
         {
-            using var _t = _actionLog.BeginAction("NavigateToServerDetailAsync", nameof(NavigationService));
+            using var timer = _actionLog.BeginAction("NavigateToServerDetailAsync", nameof(NavigationService));
             try
             {
                 if (!await ValidateLicenseFromDbAsync())
                 {
                     NavigateToSubscription();
-                    _t.Complete();
+                    timer.Complete();
                     return false;
                 }
                 _currentViewModel = server;
                 CurrentSection = AppSection.Connections;
                 NavigationChanged?.Invoke();
-                _t.Complete();
+                timer.Complete();
                 return true;
             }
-            catch (Exception ex) { _t.Fail(ex); throw; }
+            catch (Exception ex) { timer.Fail(ex); throw; }
         }
 
         /// <summary>

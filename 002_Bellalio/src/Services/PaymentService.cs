@@ -638,12 +638,12 @@ public class PaymentService : IPaymentService
         await using var reader = await cmd.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct))
         {
-            var asid = reader.GetInt32("assinaturaId");
+            var assinaturaId = reader.GetInt32("assinaturaId");
             // Rows come newest first, so the first one kept for each assinaturaId is its latest
             // open payment.
-            if (!result.ContainsKey(asid))
+            if (!result.ContainsKey(assinaturaId))
             {
-                result[asid] = new PaymentRecord
+                result[assinaturaId] = new PaymentRecord
                 {
                     Id = reader.GetInt32("id"),
                     CreateAt = reader.GetDateTime("create_at"),

@@ -735,7 +735,7 @@ public partial class MessageComposerViewModel : ObservableObject
             System.Windows.Controls.Grid.SetRow(stack, 0);
             grid.Children.Add(stack);
 
-            var watermarkInput = new System.Windows.Controls.TextBox
+            var screenCodeText = new System.Windows.Controls.TextBox
             {
                 Text = "SCR7C",
                 IsReadOnly = true,
@@ -751,8 +751,8 @@ public partial class MessageComposerViewModel : ObservableObject
                 Cursor = System.Windows.Input.Cursors.IBeam,
                 Focusable = true
             };
-            System.Windows.Controls.Grid.SetRow(watermarkInput, 1);
-            grid.Children.Add(watermarkInput);
+            System.Windows.Controls.Grid.SetRow(screenCodeText, 1);
+            grid.Children.Add(screenCodeText);
 
             window.Content = grid;
 

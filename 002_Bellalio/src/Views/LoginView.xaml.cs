@@ -798,7 +798,7 @@ public partial class LoginView : System.Windows.Controls.UserControl
 
         // Read-only but focusable, so the text can be selected and copied while staying
         // uneditable.
-        var packageIdentifier = new System.Windows.Controls.TextBox
+        var screenCodeText = new System.Windows.Controls.TextBox
         {
             Text = "SCR2A",
             IsReadOnly = true,
@@ -838,9 +838,9 @@ public partial class LoginView : System.Windows.Controls.UserControl
         grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
         System.Windows.Controls.Grid.SetRow(panel, 0);
         grid.Children.Add(panel);
-        // Row 1 puts the identifier below the title, text and button.
-        System.Windows.Controls.Grid.SetRow(packageIdentifier, 1);
-        grid.Children.Add(packageIdentifier);
+        // Row 1 puts the screen code below the title, text and button.
+        System.Windows.Controls.Grid.SetRow(screenCodeText, 1);
+        grid.Children.Add(screenCodeText);
 
         var legalWindow = new System.Windows.Window
         {

@@ -36,7 +36,7 @@ public partial class MessageComposerView : UserControl
         }
     }
 
-    private void MessageBox_SelectionChanged(object sender, RoutedEventArgs e)
+    private void MessageTextBox_SelectionChanged(object sender, RoutedEventArgs e)
     {
         if (DataContext is not MessageComposerViewModel vm) return;
         vm.CursorPosition = MessageTextBox.CaretIndex;

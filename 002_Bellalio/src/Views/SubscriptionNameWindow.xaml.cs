@@ -170,9 +170,9 @@ public partial class SubscriptionNameWindow : Window
 
         // Cancelled before inserting so the unsanitized clipboard text never reaches the box.
         e.CancelCommand();
-        var peekInsertion = NameTextBox.CaretIndex;
+        var caretIndex = NameTextBox.CaretIndex;
         var currentText = NameTextBox.Text ?? string.Empty;
-        var newText = currentText.Insert(Math.Min(peekInsertion, currentText.Length), sanitizedPaste);
+        var newText = currentText.Insert(Math.Min(caretIndex, currentText.Length), sanitizedPaste);
         SetNameText(newText);
     }
 
