@@ -18,7 +18,7 @@ public sealed class CloudflareR2Client : ICloudflareR2Client
 
     private static HttpClient CreateHttpClient()
     {
-        var http = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             PooledConnectionLifetime = TimeSpan.FromMinutes(10),
             MaxConnectionsPerServer = 4
@@ -26,7 +26,6 @@ public sealed class CloudflareR2Client : ICloudflareR2Client
         {
             Timeout = TimeSpan.FromMinutes(60)
         };
-        return http;
     }
 
     private readonly SemaphoreSlim _configLock = new(1, 1);

@@ -28,10 +28,9 @@ public partial class ContactFilterPanel : UserControl
         foreach (var field in fields)
         {
             var menuItem = new MenuItem { Header = field };
-            var fieldValue = field;
             menuItem.Click += (_, _) =>
             {
-                vm.SetFilterFieldCommand.Execute(fieldValue);
+                vm.SetFilterFieldCommand.Execute(field);
             };
             if (vm.FilterField == field)
                 menuItem.IsChecked = true;

@@ -38,7 +38,7 @@ public static class CampaignMessageSubstituter
             var key = match.Groups[1].Value.Trim().ToLowerInvariant();
             // Null fields become empty text. An unknown key returns match.Value, leaving the
             // placeholder in the message.
-            var value = key switch
+            return key switch
             {
                 "nome contato" => contact.Name ?? string.Empty,
                 "fone" => contact.Phone ?? string.Empty,
@@ -49,7 +49,6 @@ public static class CampaignMessageSubstituter
                 "parm5" => contact.Parm5 ?? string.Empty,
                 _ => match.Value
             };
-            return value;
         });
     }
 }

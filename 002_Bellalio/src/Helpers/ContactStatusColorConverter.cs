@@ -162,16 +162,14 @@ namespace Bellalio.Helpers
                 return 0.0;
 
             // Validar e extrair o container width
-            if (values[0] is not double containerWidthRaw || 
-                double.IsNaN(containerWidthRaw) || 
-                double.IsInfinity(containerWidthRaw) ||
-                containerWidthRaw <= 0.0)
+            if (values[0] is not double containerWidth || 
+                double.IsNaN(containerWidth) || 
+                double.IsInfinity(containerWidth) ||
+                containerWidth <= 0.0)
             {
                 return 0.0;
             }
 
-            var containerWidth = containerWidthRaw;
-            
             // Checar se está em estado indeterminate
             if (values[4] is not bool isIndeterminate)
             {

@@ -98,16 +98,14 @@ public class InstallService : IInstallService
     private static HashSet<int> CollectAssignedConfiguredPorts()
     {
         var usedPorts = new HashSet<int>();
-        var instancesRoot = InstancesRoot;
-
-        if (!Directory.Exists(instancesRoot))
+        if (!Directory.Exists(InstancesRoot))
         {
             return usedPorts;
         }
 
         // The search is recursive, so config.json files inside sibling ".staging" folders are also
         // counted.
-        var configFiles = Directory.GetFiles(instancesRoot, "config.json", SearchOption.AllDirectories);
+        var configFiles = Directory.GetFiles(InstancesRoot, "config.json", SearchOption.AllDirectories);
         var jsonOptions = new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true

@@ -116,8 +116,7 @@ public partial class MessageComposerViewModel : ObservableObject
             // Complete or Fail on this path.
             if (!assId.HasValue) return; // no subscription context — show empty state
 
-            var loaded = await _campaignRepository.LoadAsync(assId.Value);
-            _allCampaigns = loaded;
+            _allCampaigns = await _campaignRepository.LoadAsync(assId.Value);
             // The collection is rebuilt rather than mutated, so the binding gets a single change
             // notification. _allCampaigns stays the master copy that saves write back.
             Campaigns = new ObservableCollection<Campaign>(_allCampaigns);

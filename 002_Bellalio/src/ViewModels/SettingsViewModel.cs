@@ -73,10 +73,9 @@ public partial class SettingsViewModel : ObservableObject
 
             if (_accountService.CurrentAssinaturaId.HasValue)
             {
-                var days = await _settingsService.GetLogRetentionDaysAsync(
+                LogRetentionDays = await _settingsService.GetLogRetentionDaysAsync(
                     _accountService.CurrentAccountId,
                     _accountService.CurrentAssinaturaId.Value);
-                LogRetentionDays = days;
             }
             else
             {

@@ -48,8 +48,7 @@ public partial class SubscriptionRegistrationViewModel : ObservableObject
         using var timer = _actionLog.BeginAction("InitRegistration", nameof(SubscriptionRegistrationViewModel));
         try
         {
-            var accountId = _accountService.CurrentAccountId;
-            var profile = await _accountService.GetAccountProfileAsync(accountId);
+            var profile = await _accountService.GetAccountProfileAsync(_accountService.CurrentAccountId);
             if (profile != null)
             {
                 Cnpj = FormatCnpj(profile.Cnpj);

@@ -162,8 +162,7 @@ public partial class SubscriptionViewModel : ObservableObject
             if (planWindow.ShowDialog() != true || planWindow.SelectedPlan == null)
                 return;
 
-            var currentName = validSubscription.Nome;
-            var nameWindow = new SubscriptionNameWindow(null, null, currentName)
+            var nameWindow = new SubscriptionNameWindow(null, null, validSubscription.Nome)
             {
                 Owner = Application.Current?.MainWindow
             };
@@ -307,8 +306,7 @@ public partial class SubscriptionViewModel : ObservableObject
                 Owner = Application.Current?.MainWindow
             };
 
-            var paymentConfirmed = paymentWindow.ShowDialog() == true;
-            if (paymentConfirmed)
+            if (paymentWindow.ShowDialog() == true)
             {
                 UpdateCurrentPlanDisplay();
                 _toastService.Show("Pagamento confirmado. Nova assinatura ativada.", ToastType.Success);
