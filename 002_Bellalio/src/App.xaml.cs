@@ -216,7 +216,7 @@ public partial class App : Application
             if (logRetention is not null)
             {
                 // Fire-and-forget: não bloqueia startup. Erros são logados internamente.
-                _ = logRetention.CleanupOldLogsAsync(retentionDays: 7);
+                _ = logRetention.CleanupOldLogsAsync(retentionDays: SettingsService.DefaultLogRetentionDays);
             }
 
             // MainWindow is a singleton, so this is the same instance for the whole lifetime of

@@ -65,7 +65,7 @@ public class InstallService : IInstallService
 
             foreach (var port in activeListeners.Select(ep => ep.Port))
             {
-                if (port >= 9000 && port <= 9999)
+                if (port >= AppConstants.PortRangeStart && port <= AppConstants.PortRangeEnd)
                 {
                     usedPorts.Add(port);
                 }
@@ -76,7 +76,7 @@ public class InstallService : IInstallService
             Log.Warning(ex, "Não foi possível consultar listeners TCP ativos. Considerando apenas portas configuradas.");
         }
 
-        for (int port = 9000; port <= 9999; port++)
+        for (int port = AppConstants.PortRangeStart; port <= AppConstants.PortRangeEnd; port++)
         {
             if (!usedPorts.Contains(port))
             {
@@ -122,7 +122,7 @@ public class InstallService : IInstallService
                 // ignored. Unreadable or malformed files are skipped.
                 var port = config?.Port ?? 0;
 
-                if (port >= 9000 && port <= 9999)
+                if (port >= AppConstants.PortRangeStart && port <= AppConstants.PortRangeEnd)
                 {
                     usedPorts.Add(port);
                 }
@@ -477,7 +477,7 @@ public class InstallService : IInstallService
         IProgress<string>? progress,
         CancellationToken cancellationToken)
     {
-        var readinessTimeout = TimeSpan.FromSeconds(25);
+        var readinessTimeout = TimeSpan.FromSeconds(AppConstants.DefaultReadinessTimeoutSeconds);
 
         var nodeProcess = await _nodeRunner.StartInstanceAsync(
             nodePath,

@@ -138,7 +138,7 @@ public class InstallationValidator : IInstallationValidator
         if (!File.Exists(environment.NodePath))
             throw new InvalidOperationException("O executável do Node.js não foi encontrado no caminho informado.");
 
-        if (environment.NodeMajorVersion < 20)
+        if (environment.NodeMajorVersion < AppConstants.MinimumNodeVersionMajor)
             throw new InvalidOperationException($"A instalação requer Node.js 20+. Versão detectada: {environment.NodeVersion}.");
 
         if (string.IsNullOrWhiteSpace(environment.NpmPath))

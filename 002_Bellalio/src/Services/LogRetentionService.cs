@@ -29,7 +29,7 @@ public class LogRetentionService : ILogRetentionService
     /// </summary>
     public async Task CleanupOldLogsAsync(int retentionDays, CancellationToken ct = default)
     {
-        if (retentionDays < 1) retentionDays = 7;
+        if (retentionDays < 1) retentionDays = SettingsService.DefaultLogRetentionDays;
 
         if (!await _cleanupLock.WaitAsync(0, ct))
             return;
@@ -68,7 +68,7 @@ public class LogRetentionService : ILogRetentionService
 
     public async Task CleanupOldLogsForCurrentAccountAsync(CancellationToken ct = default)
     {
-        var retentionDays = 7;
+        var retentionDays = SettingsService.DefaultLogRetentionDays;
         if (_accountService.HasCurrentAccount && _accountService.CurrentAssinaturaId.HasValue)
         {
             try
@@ -77,7 +77,7 @@ public class LogRetentionService : ILogRetentionService
                     _accountService.CurrentAccountId,
                     _accountService.CurrentAssinaturaId.Value, ct);
             }
-            catch { retentionDays = 7; }
+            catch { retentionDays = SettingsService.DefaultLogRetentionDays; }
         }
 
         await CleanupOldLogsAsync(retentionDays, ct);

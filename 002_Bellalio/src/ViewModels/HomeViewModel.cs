@@ -80,10 +80,10 @@ public partial class HomeViewModel : ObservableObject
             {
                 // Checks run in order: a version below 20 is reported first, then a working
                 // Node.js without npm, and no detected version means "not found".
-                if (!string.IsNullOrWhiteSpace(env.NodeVersion) && env.NodeMajorVersion < 20)
+                if (!string.IsNullOrWhiteSpace(env.NodeVersion) && env.NodeMajorVersion < Helpers.AppConstants.MinimumNodeVersionMajor)
                     NodeStatusMessage = $""
                         + $"Node.js {env.NodeVersion} encontrado, " +
-                        $"mas a versao minima requerida e {20}+.";
+                        $"mas a versao minima requerida e {Helpers.AppConstants.MinimumNodeVersionMajor}+.";
                 else if (!string.IsNullOrWhiteSpace(env.NodeVersion) && !env.IsNpmInstalled)
                     NodeStatusMessage = $"Node.js {env.NodeVersion} encontrado, " +
                         $"mas o npm nao esta funcional.";

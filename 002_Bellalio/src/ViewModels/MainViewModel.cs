@@ -1679,7 +1679,7 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
             return false;
         }
 
-        if (environment.NodeMajorVersion < 20)
+        if (environment.NodeMajorVersion < Helpers.AppConstants.MinimumNodeVersionMajor)
         {
             return false;
         }
@@ -1732,7 +1732,7 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
         // not found. A known version with both problems shows only the version message.
         if (environment != null &&
             !string.IsNullOrWhiteSpace(environment.NodeVersion) &&
-            environment.NodeMajorVersion < 20)
+            environment.NodeMajorVersion < Helpers.AppConstants.MinimumNodeVersionMajor)
         {
             message += $"Node.js {environment.NodeVersion} encontrado, mas a versão mínima requerida é 20+.\n\n";
         }

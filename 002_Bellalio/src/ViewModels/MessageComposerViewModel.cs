@@ -218,7 +218,7 @@ public partial class MessageComposerViewModel : ObservableObject
         }
 
         // The 45-character limit applies to the trimmed name, so "  abc  " counts as 3.
-        if (CampaignName.Trim().Length > 45)
+        if (CampaignName.Trim().Length > Campaign.NameMaxLength)
         {
             _toastService.Warning("O nome da campanha deve ter no máximo 45 caracteres.");
             return;

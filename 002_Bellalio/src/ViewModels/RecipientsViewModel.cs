@@ -556,8 +556,8 @@ public partial class RecipientsViewModel(
 
             // The 15-character limit applies to the normalized name, on top of the validator's
             // character rules.
-            if (!ContactFieldValidator.IsValidGroupName(name) || name.Length > 15)
-                return (false, $"Nome do grupo inválido (apenas letras, números, espaços e hífen, máximo {15} caracteres).");
+            if (!ContactFieldValidator.IsValidGroupName(name) || name.Length > ContactFieldValidator.GroupNameMaxLength)
+                return (false, $"Nome do grupo inválido (apenas letras, números, espaços e hífen, máximo {ContactFieldValidator.GroupNameMaxLength} caracteres).");
 
             var assinaturaId = CurrentAssinaturaId;
             if (!assinaturaId.HasValue) return (false, "Assinatura não disponível.");
@@ -626,8 +626,8 @@ public partial class RecipientsViewModel(
             var name = ContactFieldValidator.NormalizeName(vm.Name);
             vm.Name = name;
 
-            if (!ContactFieldValidator.IsValidGroupName(name) || name.Length > 15)
-                return (false, $"Nome do grupo inválido (apenas letras, números, espaços e hífen, máximo {15} caracteres).");
+            if (!ContactFieldValidator.IsValidGroupName(name) || name.Length > ContactFieldValidator.GroupNameMaxLength)
+                return (false, $"Nome do grupo inválido (apenas letras, números, espaços e hífen, máximo {ContactFieldValidator.GroupNameMaxLength} caracteres).");
 
             var assinaturaId = CurrentAssinaturaId;
             if (!assinaturaId.HasValue) return (false, "Assinatura não disponível.");
@@ -788,9 +788,9 @@ public partial class RecipientsViewModel(
             var name = ContactFieldValidator.NormalizeName(vm.Name);
             vm.Name = name;
 
-            if (!ContactFieldValidator.IsValidListName(name) || name.Length > 15)
+            if (!ContactFieldValidator.IsValidListName(name) || name.Length > ContactFieldValidator.ListNameMaxLength)
             {
-                vm.NameError = $"Nome da lista inválido (apenas letras, números e espaços, máximo {15} caracteres).";
+                vm.NameError = $"Nome da lista inválido (apenas letras, números e espaços, máximo {ContactFieldValidator.ListNameMaxLength} caracteres).";
                 vm.HasNameError = true;
                 // Field errors go into the editor's own error properties and the delegate returns
                 // a null message.
@@ -887,9 +887,9 @@ public partial class RecipientsViewModel(
             var name = ContactFieldValidator.NormalizeName(vm.Name);
             vm.Name = name;
 
-            if (!ContactFieldValidator.IsValidListName(name) || name.Length > 15)
+            if (!ContactFieldValidator.IsValidListName(name) || name.Length > ContactFieldValidator.ListNameMaxLength)
             {
-                vm.NameError = $"Nome da lista inválido (apenas letras, números e espaços, máximo {15} caracteres).";
+                vm.NameError = $"Nome da lista inválido (apenas letras, números e espaços, máximo {ContactFieldValidator.ListNameMaxLength} caracteres).";
                 vm.HasNameError = true;
                 return (false, null);
             }
@@ -1301,9 +1301,9 @@ public partial class RecipientsViewModel(
                 return (false, null);
             }
 
-            if (name.Length > 100)
+            if (name.Length > ContactFieldValidator.ContactNameMaxLength)
             {
-                editorVm.NameError = $"O nome deve ter no máximo {100} caracteres.";
+                editorVm.NameError = $"O nome deve ter no máximo {ContactFieldValidator.ContactNameMaxLength} caracteres.";
                 editorVm.HasNameError = true;
                 return (false, null);
             }
@@ -1363,7 +1363,7 @@ public partial class RecipientsViewModel(
             {
                 // Parameter length errors are shown on the name field. The limit is 45 characters
                 // after trimming, and blank values always pass.
-                editorVm.NameError = $"Os parâmetros devem ter no máximo {45} caracteres.";
+                editorVm.NameError = $"Os parâmetros devem ter no máximo {ContactFieldValidator.ParmMaxLength} caracteres.";
                 editorVm.HasNameError = true;
                 return (false, null);
             }
@@ -1506,9 +1506,9 @@ public partial class RecipientsViewModel(
                 return (false, null);
             }
 
-            if (name.Length > 100)
+            if (name.Length > ContactFieldValidator.ContactNameMaxLength)
             {
-                editorVm.NameError = $"O nome deve ter no máximo {100} caracteres.";
+                editorVm.NameError = $"O nome deve ter no máximo {ContactFieldValidator.ContactNameMaxLength} caracteres.";
                 editorVm.HasNameError = true;
                 return (false, null);
             }
@@ -1584,7 +1584,7 @@ public partial class RecipientsViewModel(
 
             if (!IsValidParm(editorVm.Parm1) || !IsValidParm(editorVm.Parm2) || !IsValidParm(editorVm.Parm3) || !IsValidParm(editorVm.Parm4) || !IsValidParm(editorVm.Parm5))
             {
-                editorVm.NameError = $"Os parâmetros devem ter no máximo {45} caracteres.";
+                editorVm.NameError = $"Os parâmetros devem ter no máximo {ContactFieldValidator.ParmMaxLength} caracteres.";
                 editorVm.HasNameError = true;
                 return (false, null);
             }
@@ -2077,14 +2077,14 @@ public partial class RecipientsViewModel(
             return false;
         }
 
-        if (contact.Name.Trim().Length > 100)
+        if (contact.Name.Trim().Length > ContactFieldValidator.ContactNameMaxLength)
         {
-            _toastService.Warning($"O nome deve ter no máximo {100} caracteres.");
+            _toastService.Warning($"O nome deve ter no máximo {ContactFieldValidator.ContactNameMaxLength} caracteres.");
             return false;
         }
 
         normalizedPhone = ContactFieldValidator.NormalizePhone(contact.Phone ?? string.Empty);
-        if (normalizedPhone.Length < 10 || normalizedPhone.Length > 13)
+        if (normalizedPhone.Length < 10 || normalizedPhone.Length > ContactFieldValidator.PhoneMaxLength)
         {
             _toastService.Warning("Informe um telefone válido (10 a 13 dígitos).");
             return false;
@@ -2092,7 +2092,7 @@ public partial class RecipientsViewModel(
 
         if (!IsValidParm(contact.Parm1) || !IsValidParm(contact.Parm2) || !IsValidParm(contact.Parm3) || !IsValidParm(contact.Parm4) || !IsValidParm(contact.Parm5))
         {
-            _toastService.Warning($"Os parâmetros devem ter no máximo {45} caracteres.");
+            _toastService.Warning($"Os parâmetros devem ter no máximo {ContactFieldValidator.ParmMaxLength} caracteres.");
             return false;
         }
 
@@ -2105,7 +2105,7 @@ public partial class RecipientsViewModel(
     /// is checked after trimming.
     /// </summary>
     private static bool IsValidParm(string? value) =>
-        string.IsNullOrWhiteSpace(value) || value.Trim().Length <= 45;
+        string.IsNullOrWhiteSpace(value) || value.Trim().Length <= ContactFieldValidator.ParmMaxLength;
 
     private string? OpenGroupEditor(GroupEditViewModel vm, string title)
     {

@@ -22,7 +22,7 @@ public partial class SettingsViewModel : ObservableObject
     private bool _isSaving;
 
     [ObservableProperty]
-    private int _logRetentionDays = 7;
+    private int _logRetentionDays = SettingsService.DefaultLogRetentionDays;
 
     [ObservableProperty]
     private string _statusMessage = string.Empty;
@@ -66,7 +66,7 @@ public partial class SettingsViewModel : ObservableObject
             // shown without calling the settings service.
             if (!_accountService.HasCurrentAccount)
             {
-                LogRetentionDays = 7;
+                LogRetentionDays = SettingsService.DefaultLogRetentionDays;
                 timer.Complete();
                 return;
             }
@@ -79,7 +79,7 @@ public partial class SettingsViewModel : ObservableObject
             }
             else
             {
-                LogRetentionDays = 7;
+                LogRetentionDays = SettingsService.DefaultLogRetentionDays;
             }
 
             timer.Complete();
