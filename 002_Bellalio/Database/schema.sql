@@ -261,7 +261,7 @@ INSERT IGNORE INTO cloudflare (id, Endpoint, tokenValue, accessKeyId, secretAcce
     (1, 'http://127.0.0.1:8790', 'bellalio-r2-local-token', '', NULL);
 
 -- ---------------------------------------------------------------------------
--- Campaigns (issue 8): the attachments CampaignRepository keeps and the execution history
+-- Campaigns: the attachments CampaignRepository keeps and the execution history
 -- CampaignHistoryRepository keeps.
 -- ---------------------------------------------------------------------------
 CREATE TABLE IF NOT EXISTS campanhaAnexo (

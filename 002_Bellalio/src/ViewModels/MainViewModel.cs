@@ -1930,7 +1930,7 @@ public partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     // ---------------------------------------------------------------
-    // Node.js Status (Card 0C)
+    // Node.js Status
     // ---------------------------------------------------------------
 
     private async Task CheckNodeBarStatusAsync()

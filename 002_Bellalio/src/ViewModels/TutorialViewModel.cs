@@ -23,7 +23,7 @@ public partial class TutorialViewModel : ObservableObject
     /// </summary>
     private readonly INavigationService _navigationService;
     /// <summary>
-    /// Not used in the shown code.
+    /// Not used.
     /// </summary>
     private readonly IActionLogService _actionLog;
 
