@@ -37,30 +37,13 @@ namespace Bellalio.Views
         /// </summary>
         private async void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
-            {
-                var focused = Keyboard.FocusedElement as UIElement;
-                // Enter on the save button runs the save; on any other element it moves focus on.
-                if (focused == SaveButton && this.DataContext is ContactEditViewModel viewModel)
-                {
-                    if (viewModel.SaveCommand.CanExecute(null))
-                    {
-                        await viewModel.SaveCommand.ExecuteAsync(null);
-                    }
-                }
-                else
-                {
-                    focused?.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
-                }
-                e.Handled = true;
-            }
-            else if (e.Key == Key.Tab)
+            if (e.Key is Key.Enter or Key.Tab)
             {
                 var current = Keyboard.FocusedElement as UIElement;
                 if (current != null)
                 {
-                    // Tab from the save button runs the save instead of moving focus; if the
-                    // command cannot run, focus stays where it is.
+                    // Enter or Tab on the save button runs the save instead of moving focus; if
+                    // the command cannot run, focus stays where it is.
                     if (current == SaveButton)
                     {
                         if (this.DataContext is ContactEditViewModel viewModel)
